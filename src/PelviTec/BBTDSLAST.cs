@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using PelviTec.Instruments;
 
 namespace PelviTec;
 

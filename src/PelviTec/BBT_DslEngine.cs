@@ -1917,7 +1917,7 @@ WHERE granularity = @granularity
         DateOnly globalMaxExpiry = expiryRange.Item2;
 
         // 3) relevante Contracts global laden (expiry range, right, symbol)
-        char right = rule.OptionType == OptionRight.Call ? 'C' : 'P';
+        char right = rule.OptionType == BBT_DslOptionType.Call ? 'C' : 'P';
         IReadOnlyList<ValueTuple<long, decimal, DateOnly>> contracts = LoadContractsForExpiryRange(
             dataConnectionString,
             rule.Symbol,

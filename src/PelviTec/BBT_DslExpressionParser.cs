@@ -275,9 +275,9 @@ namespace PelviTec
             return new BBT_DslIntradayBucketStatExpression(
                 DataSource: dataSource.Trim(),
                 Metric: m,
-                LookbackTradingYears: lookbackYears,
-                FromDateInclusive: fromDateInclusive,
-                ToDateInclusive: toDateInclusive,
+                LookbackYears: lookbackYears,
+                FromDate: fromDateInclusive,
+                ToDate: toDateInclusive,
                 WeekdayBitmask: weekdayBitmask
             );
         }
@@ -713,11 +713,11 @@ namespace PelviTec
                     var rule = new BBT_DslOptionRule(
                         Symbol: symbol,
                         UnderlyingDataSource: underlyingDataSource,
-                        Type: right,
+                        OptionType: right,
                         ExpirySelection: expirySel,
                         StrikeSelection: strikeSel,
                         QuoteField: quoteField,
-                        OptionGranularity: granularity
+                        Granularity: granularity
                     );
 
                     return new BBT_DslOptionSelectorByRule(rule);

@@ -12,13 +12,13 @@ namespace PelviTec;
 /// <param name="Kind">Gets the source category.</param>
 /// <param name="DataSource">Gets the backing source name when the declaration has one.</param>
 /// <param name="Field">Gets the referenced underlying field when the declaration has one.</param>
-public sealed record SYSAFEN_DslSourceSpec(string Id, string Kind, string? DataSource, string? Field) {
+public sealed record BBT_DslSourceSpec(string Id, string Kind, string? DataSource, string? Field) {
     /// <summary>
-    /// Parses a JSON object into a SYSAFEN_DslSourceSpec.
+    /// Parses a JSON object into a BBT_DslSourceSpec.
     /// </summary>
     /// <param name="element">The JSON element containing the source declaration.</param>
-    /// <returns>A SYSAFEN_DslSourceSpec built from the supplied JSON.</returns>
-    public static SYSAFEN_DslSourceSpec Parse(JsonElement element) {
+    /// <returns>A BBT_DslSourceSpec built from the supplied JSON.</returns>
+    public static BBT_DslSourceSpec Parse(JsonElement element) {
         // Missing or non-string "id" becomes an empty string, not null, and numbers are not
         // converted to text. The element must be a JSON object, or TryGetProperty throws
         // InvalidOperationException. Property lookups match case exactly, so "Id" is not found.
@@ -42,34 +42,34 @@ public sealed record SYSAFEN_DslSourceSpec(string Id, string Kind, string? DataS
             : null;
         // The values are passed through unchecked, so two declarations with the same or empty id
         // both parse.
-        return new SYSAFEN_DslSourceSpec(id, kind, dataSource, field);
+        return new BBT_DslSourceSpec(id, kind, dataSource, field);
     }
 }
 
 /// <summary>
 /// Base type for PelviTec strategy DSL expression tree nodes.
 /// </summary>
-public abstract record SYSAFEN_DslExpression {
+public abstract record BBT_DslExpression {
 }
 
 /// <summary>
 /// Represents a numeric literal in the DSL expression tree.
 /// </summary>
 /// <param name="Value">Gets the literal decimal value.</param>
-public sealed record SYSAFEN_DslConstantExpression(decimal Value) : SYSAFEN_DslExpression;
+public sealed record BBT_DslConstantExpression(decimal Value) : BBT_DslExpression;
 
 /// <summary>
 /// Represents a Boolean literal in the DSL expression tree.
 /// </summary>
 /// <param name="Value">Gets the literal Boolean value.</param>
-public sealed record SYSAFEN_DslConstantBoolExpression(bool Value) : SYSAFEN_DslExpression;
+public sealed record BBT_DslConstantBoolExpression(bool Value) : BBT_DslExpression;
 
 /// <summary>
 /// Represents a reference to a data source field.
 /// </summary>
 /// <param name="DataSource">Gets the referenced source id.</param>
 /// <param name="Field">Gets the referenced field name.</param>
-public sealed record SYSAFEN_DslSourceExpression(string DataSource, string Field) : SYSAFEN_DslExpression;
+public sealed record BBT_DslSourceExpression(string DataSource, string Field) : BBT_DslExpression;
 
 /// <summary>
 /// Represents an intraday bucket statistic call.
@@ -80,20 +80,20 @@ public sealed record SYSAFEN_DslSourceExpression(string DataSource, string Field
 /// <param name="FromDate">Gets an optional explicit range start.</param>
 /// <param name="ToDate">Gets an optional explicit range end.</param>
 /// <param name="WeekdayBitmask">Gets an optional weekday filter.</param>
-public sealed record SYSAFEN_DslIntradayBucketStatExpression(
+public sealed record BBT_DslIntradayBucketStatExpression(
     string DataSource,
     string Metric,
     int? LookbackYears,
     DateOnly? FromDate,
     DateOnly? ToDate,
-    int? WeekdayBitmask) : SYSAFEN_DslExpression;
+    int? WeekdayBitmask) : BBT_DslExpression;
 
 /// <summary>
 /// Represents a unary operation in the expression tree.
 /// </summary>
 /// <param name="Operator">Gets the unary operator.</param>
 /// <param name="Argument">Gets the child AST expression node.</param>
-public sealed record SYSAFEN_DslUnaryExpression(string Operator, SYSAFEN_DslExpression Argument) : SYSAFEN_DslExpression;
+public sealed record BBT_DslUnaryExpression(string Operator, BBT_DslExpression Argument) : BBT_DslExpression;
 
 /// <summary>
 /// Represents a binary operation in the expression tree.
@@ -101,4 +101,4 @@ public sealed record SYSAFEN_DslUnaryExpression(string Operator, SYSAFEN_DslExpr
 /// <param name="Operator">Gets the binary operator used between the left and right parts of the statement.</param>
 /// <param name="Left">Gets the left AST expression node.</param>
 /// <param name="Right">Gets the right AST expression node.</param>
-public sealed record SYSAFEN_DslBinaryExpression(string Operator, SYSAFEN_DslExpression Left, SYSAFEN_DslExpression Right) : SYSAFEN_DslExpression;
+public sealed record BBT_DslBinaryExpression(string Operator, BBT_DslExpression Left, BBT_DslExpression Right) : BBT_DslExpression;

@@ -1268,7 +1268,7 @@ public class BBT_DatabaseService : IDisposable
         string entityKey,
         MySqlTransaction? transaction = null)
     {
-        return await WithUserConnectionAsync(transaction, async conn =>
+        return await WithUserConnectionAsync<long?>(transaction, async conn =>
         {
             using var cmd = new MySqlCommand(@"
                 SELECT entity_id

@@ -11,6 +11,7 @@ using DalvaRia.Specs;
 using DalvaRia.Specs.Validation;
 using DalvaRia.Tools;
 using DalvaRia.Triggers;
+using PelviTec.DataStructures;
 
 namespace DalvaRia.Services;
 
@@ -853,7 +854,7 @@ public sealed class FendeVoApplyService
                     var okUpdate = await _databaseService.UpdateStrategyAsync(
                         strategyId,
                         name: string.IsNullOrWhiteSpace(strategyName) ? null : strategyName,
-                        symbol: string.IsNullOrWhiteSpace(strategySymbol) ? null : strategySymbol.ToUpperInvariant(),
+                        optionSymbol: string.IsNullOrWhiteSpace(strategySymbol) ? null : strategySymbol.ToUpperInvariant(),
                         configJson: configJson,
                         conn);
 
@@ -952,8 +953,8 @@ public sealed class FendeVoApplyService
                         clearStopLossUseHigh: FendeVoJsonReader.ReadBool(lg, "clear_stop_loss_use_high") == true,
                         clearEarlyExit: FendeVoJsonReader.ReadBool(lg, "clear_early_exit") == true,
                         clearSlippage: FendeVoJsonReader.ReadBool(lg, "clear_slippage") == true,
-                        clearDslExit: FendeVoJsonReader.ReadBool(lg, "clear_dsl_exit") == true,
-                        tx: conn);
+                        clearDslExitJson: FendeVoJsonReader.ReadBool(lg, "clear_dsl_exit") == true,
+                        transaction: conn);
 
                     if (ok) updated++;
                     groupMap[groupKey] = existingGroupId.Value;
@@ -986,7 +987,7 @@ public sealed class FendeVoApplyService
                         earlyExitMs: earlyExitMs,
                         slippage: FendeVoJsonReader.ReadDecimal(lg, "slippage"),
                         dslExitJson: ReadAndNormalizeDslExitConfigJson(lg, $"LegGroup '{groupKey}'"),
-                        tx: conn);
+                        transaction: conn);
 
                     await _databaseService.UpsertMcpEntityKeyAsync("leg_group", strategyId, groupKey, newGroupId, conn);
 
@@ -1107,8 +1108,8 @@ public sealed class FendeVoApplyService
 
                         var okUpdate = await _databaseService.UpdateLegAsync(
                             existingLegId.Value,
-                            normalizedExecutionType: normalizedExecutionTypePartial,
-                            normalizedOptionType: normalizedOptionTypePartial,
+                            executionType: normalizedExecutionTypePartial,
+                            optionType: normalizedOptionTypePartial,
                             criterionName: criterionNameNormalizedPartial,
                             criterionValue1: criterionValue1NormalizedPartial,
                             criterionValue2: criterionValue2NormalizedPartial,
@@ -1126,8 +1127,8 @@ public sealed class FendeVoApplyService
                             clearTakeProfit: FendeVoJsonReader.ReadBool(leg, "clear_take_profit") == true,
                             clearStopLossUseHigh: FendeVoJsonReader.ReadBool(leg, "clear_stop_loss_use_high") == true,
                             clearSlippage: FendeVoJsonReader.ReadBool(leg, "clear_slippage") == true,
-                            clearDslExit: FendeVoJsonReader.ReadBool(leg, "clear_dsl_exit") == true,
-                            tx: conn);
+                            clearDslExitJson: FendeVoJsonReader.ReadBool(leg, "clear_dsl_exit") == true,
+                            transaction: conn);
 
                         if (okUpdate) updated++;
                         legMap[legKey] = existingLegId.Value;
@@ -1205,7 +1206,7 @@ public sealed class FendeVoApplyService
                         stopLossUseHigh: FendeVoJsonReader.ReadBool(leg, "stop_loss_use_high") ?? false,
                         slippage: FendeVoJsonReader.ReadDecimal(leg, "slippage"),
                         dslExitJson: ReadAndNormalizeDslExitConfigJson(leg, $"Leg '{legKey}'"),
-                        tx: conn);
+                        transaction: conn);
 
                     await _databaseService.UpsertMcpEntityKeyAsync("leg", strategyId, legKey, newLegId, conn);
 
@@ -1422,7 +1423,7 @@ public sealed class FendeVoApplyService
                         name: string.IsNullOrWhiteSpace(name) ? null : name,
                         accuracyMs: accuracyMs,
                         configJson: indicatorConfigJson,
-                        tx: conn);
+                        transaction: conn);
 
                     if (okUpdate) updated++;
                     indicatorMap[indKey] = existingIndicatorId.Value;
@@ -1489,7 +1490,7 @@ public sealed class FendeVoApplyService
                         dllType,
                         accuracyMs ?? 60000,
                         indicatorConfigJson,
-                        tx: conn);
+                        transaction: conn);
 
                         await _databaseService.UpsertMcpEntityKeyAsync("indicator", strategyId, indKey, newIndicatorId, conn);
 
@@ -1523,7 +1524,7 @@ public sealed class FendeVoApplyService
                     // The trigger config is built from the spec's backtest dates after
                     // canonicalization. A builder exception becomes a validation error; this
                     // return also rolls back, because it leaves the transaction scope uncommitted.
-                    triggerConfigJson = BBT_UniversalTriggerJsonBuilder.BuildUniversalTriggerJson(
+                    triggerConfigJson = SYSAFEN_UniversalTriggerJsonBuilder.BuildUniversalTriggerJson(
                         type,
                         t,
                         indicatorMap,
@@ -1542,9 +1543,9 @@ public sealed class FendeVoApplyService
                     // belongs to stays as created.
                     var okUpdate = await _databaseService.UpdateTriggerAsync(
                         existingTriggerId.Value,
-                        name: name,
-                        configJson: triggerConfigJson,
-                        tx: conn);
+                        triggerName: name,
+                        triggerJson: triggerConfigJson,
+                        transaction: conn);
 
                     if (okUpdate) updated++;
                     triggerMap[trigKey] = existingTriggerId.Value;
@@ -1556,7 +1557,7 @@ public sealed class FendeVoApplyService
                         name,
                         "BBT_UniversalTrigger",
                         triggerConfigJson,
-                        tx: conn);
+                        transaction: conn);
 
                     await _databaseService.UpsertMcpEntityKeyAsync("trigger", strategyId, trigKey, newTriggerId, conn);
 

@@ -11,10 +11,10 @@ namespace DalvaRia.Services;
 /// </summary>
 public sealed class FendeVoExportService
 {
-    private readonly SYSAFEN_DatabaseService _databaseService;
+    private readonly BBT_DatabaseService _databaseService;
     private readonly ILogger<FendeVoExportService> _logger;
 
-    public FendeVoExportService(SYSAFEN_DatabaseService databaseService, ILogger<FendeVoExportService>? logger = null)
+    public FendeVoExportService(BBT_DatabaseService databaseService, ILogger<FendeVoExportService>? logger = null)
     {
         _databaseService = databaseService;
         _logger = logger ?? NullLogger<FendeVoExportService>.Instance;
@@ -24,7 +24,7 @@ public sealed class FendeVoExportService
     {
         if (strategyId <= 0)
         {
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "strategy_id muss > 0 sein.", new { strategy_id = strategyId });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "strategy_id muss > 0 sein.", new { strategy_id = strategyId });
         }
 
         try
@@ -37,7 +37,7 @@ public sealed class FendeVoExportService
         catch (Exception ex)
         {
             _logger.LogError(ex, "export_strategy_spec failed in phase=schema_check strategy_id={StrategyId}", strategyId);
-            return SYSAFEN_ToolResult.Error("SCHEMA_NOT_MIGRATED", ex.Message);
+            return BBT_ToolResult.Error("SCHEMA_NOT_MIGRATED", ex.Message);
         }
 
         // ------------------------------------------------------------------
@@ -48,7 +48,7 @@ public sealed class FendeVoExportService
         if (strategy == null)
         {
             _logger.LogWarning("export_strategy_spec not found strategy_id={StrategyId}", strategyId);
-            return SYSAFEN_ToolResult.Error("NOT_FOUND", $"Strategie {strategyId} nicht gefunden.", new { strategy_id = strategyId });
+            return BBT_ToolResult.Error("NOT_FOUND", $"Strategie {strategyId} nicht gefunden.", new { strategy_id = strategyId });
         }
 
         // The strategy key uses 0 as its strategy scope. Child entities are scoped by strategyId.
@@ -561,7 +561,7 @@ public sealed class FendeVoExportService
             triggers = triggersSpec.ToArray()
         };
 
-        return SYSAFEN_ToolResult.Ok("strategy_spec", strategyId, null, null, null, null, new { spec = spec });
+        return BBT_ToolResult.Ok("strategy_spec", strategyId, null, null, null, null, new { spec = spec });
     }
 
     /// <summary>

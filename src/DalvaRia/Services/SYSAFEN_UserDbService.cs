@@ -4,18 +4,18 @@ using MySql.Data.MySqlClient;
 
 namespace DalvaRia.Services;
 
-public sealed class SYSAFEN_DbConnectionFailedException : Exception
+public sealed class BBT_DbConnectionFailedException : Exception
 {
-    public SYSAFEN_DbConnectionFailedException(string message, Exception? innerException = null) : base(message, innerException)
+    public BBT_DbConnectionFailedException(string message, Exception? innerException = null) : base(message, innerException)
     {
     }
 }
 
-public sealed class SYSAFEN_SchemaNotMigratedException : Exception
+public sealed class BBT_SchemaNotMigratedException : Exception
 {
     public string SchemaName { get; }
 
-    public SYSAFEN_SchemaNotMigratedException(string schemaName, string message, Exception? innerException = null)
+    public BBT_SchemaNotMigratedException(string schemaName, string message, Exception? innerException = null)
         : base(message, innerException)
     {
         SchemaName = schemaName;
@@ -25,12 +25,12 @@ public sealed class SYSAFEN_SchemaNotMigratedException : Exception
 /// <summary>
 /// Owns both objects: disposing the scope disposes the transaction and then the connection.
 /// </summary>
-public sealed class SYSAFEN_UserDbTransactionScope : IAsyncDisposable
+public sealed class BBT_UserDbTransactionScope : IAsyncDisposable
 {
     public MySqlConnection Connection { get; }
     public MySqlTransaction Transaction { get; }
 
-    public SYSAFEN_UserDbTransactionScope(MySqlConnection connection, MySqlTransaction transaction)
+    public BBT_UserDbTransactionScope(MySqlConnection connection, MySqlTransaction transaction)
     {
         Connection = connection ?? throw new ArgumentNullException(nameof(connection));
         Transaction = transaction ?? throw new ArgumentNullException(nameof(transaction));

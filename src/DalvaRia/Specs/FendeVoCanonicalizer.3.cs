@@ -7,8 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using MySql.Data.MySqlClient;
 using PelviTec;
-using BBT_OpEx;
-using BBT_OpEx.TLib;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System.Collections.Concurrent;

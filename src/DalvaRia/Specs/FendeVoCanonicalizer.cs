@@ -283,7 +283,7 @@ namespace DalvaRia.Specs
                 string normalizedDslJson;
                 try
                 {
-                    normalizedDslJson = SYSAFEN_DslConfigNormalizer.NormalizeDslConfigJson(dslEl);
+                    normalizedDslJson = BBT_DslConfigNormalizer.NormalizeDslConfigJson(dslEl);
                 }
                 catch
                 {
@@ -556,7 +556,7 @@ namespace DalvaRia.Specs
                 string normalizedDslJson;
                 try
                 {
-                    normalizedDslJson = SYSAFEN_DslConfigNormalizer.NormalizeDslConfigJson(dslEl);
+                    normalizedDslJson = BBT_DslConfigNormalizer.NormalizeDslConfigJson(dslEl);
                 }
                 catch
                 {
@@ -909,7 +909,7 @@ namespace DalvaRia.Specs
             string normalizedDslJson;
             try
             {
-                normalizedDslJson = SYSAFEN_DslConfigNormalizer.NormalizeDslConfigJson(dslEl);
+                normalizedDslJson = BBT_DslConfigNormalizer.NormalizeDslConfigJson(dslEl);
             }
             catch
             {

@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace DalvaRia.Tools;
 
-public static class SYSAFEN_ToolResult
+public static class BBT_ToolResult
 {
     public static string Json(object payload)
     {
@@ -43,6 +43,28 @@ public static class SYSAFEN_ToolResult
             warnings = (warnings ?? Array.Empty<string>()).ToArray(),
             nextActions = (nextActions ?? Array.Empty<string>()).ToArray(),
             details
+        });
+    }
+
+    /// <summary>
+    /// Typed result form: the result type names what data holds; context carries the caller's
+    /// bookkeeping (mapped keys, policies, repairs).
+    /// </summary>
+    public static string Ok(
+        string resultType,
+        object? data,
+        IEnumerable<string>? warnings = null,
+        IEnumerable<string>? suggested_next_tools = null,
+        object? context = null)
+    {
+        return Json(new
+        {
+            ok = true,
+            type = resultType,
+            data,
+            warnings = (warnings ?? Array.Empty<string>()).ToArray(),
+            suggested_next_tools = (suggested_next_tools ?? Array.Empty<string>()).ToArray(),
+            context
         });
     }
 

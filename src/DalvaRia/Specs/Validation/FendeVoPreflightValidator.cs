@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
-using BBT.ServiceErrors;
-using DalvaRia.Specs.Dsl;
 using PelviTec;
 
 namespace DalvaRia.Specs.Validation;
@@ -22,7 +20,7 @@ public sealed class FendeVoPreflightValidator
         _allowEveryMinuteScheduleWithoutThrottlingDefault = false;
     }
 
-    public FendeVoPreflightValidator(IOptions<BBT_PreflightEnterpriseOptions> options)
+    public FendeVoPreflightValidator(IOptions<SYSAFEN_PreflightEnterpriseOptions> options)
     {
         // A missing options object or value falls back to false, the same as the parameterless
         // constructor.
