@@ -390,31 +390,24 @@ namespace DalvaRia.Specs
                 // Note: we intentionally do NOT include the weekday bit.
                 var sb = new StringBuilder();
 
-                sb.Append((spec.Timeframe ?? "").Trim().ToLowerInvariant());
+                sb.Append(spec.Session.SessionOpen.ToString("HH:mm"));
+                sb.Append('-');
+                sb.Append(spec.Session.SessionClose.ToString("HH:mm"));
                 sb.Append('|');
 
-                sb.Append((ib.Field ?? "").Trim().ToLowerInvariant());
+                sb.Append((ib.DataSource ?? "").Trim().ToLowerInvariant());
                 sb.Append('|');
 
-                sb.Append((ib.Stat ?? "").Trim().ToLowerInvariant());
+                sb.Append((ib.Metric ?? "").Trim().ToLowerInvariant());
                 sb.Append('|');
 
-                sb.Append((ib.GroupBy ?? "").Trim().ToLowerInvariant());
+                sb.Append(ib.LookbackYears?.ToString() ?? "<null>");
                 sb.Append('|');
 
-                sb.Append(ib.StartTimeHhmm?.ToString() ?? "<null>");
+                sb.Append(ib.FromDate?.ToString("yyyy-MM-dd") ?? "<null>");
                 sb.Append('|');
 
-                sb.Append(ib.EndTimeHhmm?.ToString() ?? "<null>");
-                sb.Append('|');
-
-                sb.Append(ib.PriorDaysLookback?.ToString() ?? "<null>");
-                sb.Append('|');
-
-                sb.Append(ib.MinEverySamplesForGuard?.ToString() ?? "<null>");
-                sb.Append('|');
-
-                sb.Append((ib.ReducerPolicy ?? "").Trim().ToLowerInvariant());
+                sb.Append(ib.ToDate?.ToString("yyyy-MM-dd") ?? "<null>");
                 sb.Append('|');
 
                 return sb.ToString();

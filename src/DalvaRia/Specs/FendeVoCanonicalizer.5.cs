@@ -607,7 +607,7 @@ public static partial class FendeVoCanonicalizer
             if (string.IsNullOrWhiteSpace(key))
                 continue;
 
-            if (IsScheduleHostIndicator(io))
+            if (IsAlways1Indicator(io))
                 scheduleHostKeys.Add(key);
         }
 

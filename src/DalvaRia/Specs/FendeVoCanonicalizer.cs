@@ -364,7 +364,7 @@ namespace DalvaRia.Specs
                 
                 // The name check keeps reruns from adding a second copy. Period 20 gives "ema_20".
                 // Changing the format would break the check on specs repaired earlier.
-                if (!ContainsDebugOutputName(debugOutputs, emaName))
+                if (!HasDebugOutput(debugOutputs, emaName))
                 {
                     JsonNode? emaCloneNode = null;
                     try
@@ -393,9 +393,9 @@ namespace DalvaRia.Specs
                 }
                 
                 // Inject spx_close (underlying close) debug output so the UI can overlay the underlying close series.
-                if (!ContainsDebugOutputName(debugOutputs, "spx_close"))
+                if (!HasDebugOutput(debugOutputs, "spx_close"))
                 {
-                    var spxDecimal = TryBuildSpxCloseDecimalExpression(condNode);
+                    var spxDecimal = TryBuildUnderlyingCloseExpression(condNode);
                     if (spxDecimal is not null)
                     {
                         JsonNode? spxCloneNode = null;
@@ -445,7 +445,7 @@ namespace DalvaRia.Specs
 
                 // spx_close is listed whenever the array holds it afterwards, including one that
                 // was present before this run.
-                canonicalizationWarnings.Add($"Canonicalization: Added debugOutputs to pulse DSL indicator '{keyForWarning}' for visualization ({emaName}{(ContainsDebugOutputName(debugOutputs, "spx_close") ? ", spx_close" : "")}).");
+                canonicalizationWarnings.Add($"Canonicalization: Added debugOutputs to pulse DSL indicator '{keyForWarning}' for visualization ({emaName}{(HasDebugOutput(debugOutputs, "spx_close") ? ", spx_close" : "")}).");
             }
 
             // Returns false only when no indicator was repaired. Indicators that were skipped do
@@ -588,7 +588,7 @@ namespace DalvaRia.Specs
 
                 if (dslSpec["expression"] is not JsonObject expr) continue;
 
-                if (!IsConditionalChartExpression(expr)) continue;
+                if (!IsConditionalExpressionNode(expr)) continue;
 
                 var condNode = expr["condition"];
                 if (condNode is null) continue;
@@ -948,7 +948,7 @@ namespace DalvaRia.Specs
             {
                 if (node is not JsonObject indObj)
                 {
-                    rebuiltIndicators.Add(node);
+                    rebuiltIndicators.Add(node?.DeepClone());
                     continue;
                 }
 
@@ -961,7 +961,7 @@ namespace DalvaRia.Specs
                     continue;
                 }
 
-                rebuiltIndicators.Add(indObj);
+                rebuiltIndicators.Add(indObj.DeepClone());
             }
 
             root["indicators"] = rebuiltIndicators;
@@ -971,7 +971,7 @@ namespace DalvaRia.Specs
             {
                 if (node is not JsonObject t)
                 {
-                    rebuiltTriggers.Add(node);
+                    rebuiltTriggers.Add(node?.DeepClone());
                     continue;
                 }
 
@@ -981,7 +981,7 @@ namespace DalvaRia.Specs
                     continue;
                 }
 
-                rebuiltTriggers.Add(t);
+                rebuiltTriggers.Add(t.DeepClone());
             }
 
             root["triggers"] = rebuiltTriggers;
