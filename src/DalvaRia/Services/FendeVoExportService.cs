@@ -124,7 +124,7 @@ public sealed class FendeVoExportService
                 take_profit_pct = lg.TakeProfitPct,
                 stop_loss_use_high = lg.StopLossUseHigh,
                 slippage = lg.Slippage,
-                dsl_exit = legGroupDslExit,
+                dsl_exit_json = legGroupDslExit,
                 early_exit_ms_legacy = lg.EarlyExitMs,
                 early_exit_time = lg.EarlyExitMs.HasValue
                     ? TimeOnly.FromTimeSpan(TimeSpan.FromMilliseconds(lg.EarlyExitMs.Value)).ToString("HH:mm")
@@ -171,18 +171,18 @@ public sealed class FendeVoExportService
                 legsSpec.Add(new
                 {
                     key = legKey,
-                    leg_group_key = groupKey,
+                    group_key = groupKey,
                     execution_type = leg.ExecutionType,
                     option_type = leg.OptionType,
                     criterion_name = leg.CriterionName,
-                    criterion_value_1 = leg.CriterionValue1,
-                    criterion_value_2 = leg.CriterionValue2 == 0 ? (decimal?)null : leg.CriterionValue2,
+                    criterion_value1 = leg.CriterionValue1,
+                    criterion_value2 = leg.CriterionValue2 == 0 ? (decimal?)null : leg.CriterionValue2,
                     depend_leg_key = dependLegKey,
                     stop_loss_pct = leg.StopLossPct,
                     take_profit_pct = leg.TakeProfitPct,
                     stop_loss_use_high = leg.StopLossUseHigh,
                     slippage = leg.Slippage,
-                    dsl_exit = legDslExit
+                    dsl_exit_json = legDslExit
                 });
             }
         }
@@ -211,11 +211,11 @@ public sealed class FendeVoExportService
             string kind;
             // The type is matched exactly, ignoring case. Any other type, or a missing detail,
             // exports as "unknown" with its raw config.
-            if (string.Equals(detail?.Type, "SYSAFEN_DataIndicator", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(detail?.Type, "BBT_DataIndicator", StringComparison.OrdinalIgnoreCase))
             {
                 kind = "data";
             }
-            else if (string.Equals(detail?.Type, "SYSAFEN_DslIndicator", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(detail?.Type, "BBT_DslIndicator", StringComparison.OrdinalIgnoreCase))
             {
                 kind = "dsl";
             }
@@ -236,13 +236,14 @@ public sealed class FendeVoExportService
                 }
             }
 
-            // Data indicators export only the three string fields, and the rest of their config is
+            // Data indicators export the three string fields and event_typ_id, and the rest of their config is
             // not included. The other kinds pass the whole parsed config through.
             if (string.Equals(kind, "data", StringComparison.OrdinalIgnoreCase))
             {
                 string? dataSource = null;
                 string? emaField = null;
                 string? smaField = null;
+                int? eventTypId = null;
 
                 if (configElement.HasValue && configElement.Value.ValueKind == JsonValueKind.Object)
                 {
@@ -258,6 +259,10 @@ public sealed class FendeVoExportService
                     {
                         smaField = sf.GetString();
                     }
+                    if (configElement.Value.TryGetProperty("event_typ_id", out var et) && et.ValueKind == JsonValueKind.Number)
+                    {
+                        eventTypId = et.GetInt32();
+                    }
                 }
 
                 indicatorsSpec.Add(new
@@ -268,7 +273,8 @@ public sealed class FendeVoExportService
                     accuracy_ms = ind.AccuracyMs,
                     data_source = dataSource,
                     ema_field = emaField,
-                    sma_field = smaField
+                    sma_field = smaField,
+                    event_typ_id = eventTypId
                 });
             }
             else if (string.Equals(kind, "dsl", StringComparison.OrdinalIgnoreCase))
@@ -279,7 +285,7 @@ public sealed class FendeVoExportService
                     name = ind.Name,
                     kind,
                     accuracy_ms = ind.AccuracyMs,
-                    config = configElement
+                    dsl_json = configElement
                 });
             }
             else
@@ -341,13 +347,13 @@ public sealed class FendeVoExportService
                                 triggersSpec.Add(new
                                 {
                                     key = trigKey,
-                                    kind = "weekday",
+                                    type = "weekday",
                                     name = trig.TriggerName,
                                     indicator_key = indicatorKey,
-                                    from_date = inner.TryGetProperty("fromDate", out var f) ? f.GetString() : null,
-                                    to_date = inner.TryGetProperty("toDate", out var t) ? t.GetString() : null,
-                                    weekday_bitmask = inner.TryGetProperty("weekDayBitmask", out var bm) && bm.ValueKind == JsonValueKind.Number ? bm.GetInt32() : (int?)null,
-                                    times_of_day = inner.TryGetProperty("timesOfDay", out var times) && times.ValueKind == JsonValueKind.Array
+                                    from_date = inner.TryGetProperty("From", out var f) ? f.GetString() : null,
+                                    to_date = inner.TryGetProperty("To", out var t) ? t.GetString() : null,
+                                    weekday_bitmask = inner.TryGetProperty("WeekDayBitmask", out var bm) && bm.ValueKind == JsonValueKind.Number ? bm.GetInt32() : (int?)null,
+                                    times_of_day = inner.TryGetProperty("TimesOfDay", out var times) && times.ValueKind == JsonValueKind.Array
                                         ? times.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToArray()
                                         : Array.Empty<string>(),
                                     fire_type = fireType
@@ -360,19 +366,19 @@ public sealed class FendeVoExportService
                             // 2. DateTimeRangeTrigger -> schedule (deterministisch exportieren)
                             else if (string.Equals(mainType, "SYSAFEN_DateTimeRangeTrigger", StringComparison.OrdinalIgnoreCase))
                             {
-                                var fromInclusiveRaw = inner.TryGetProperty("fromInclusive", out var fi) && fi.ValueKind == JsonValueKind.String
+                                var fromInclusiveRaw = inner.TryGetProperty("From", out var fi) && fi.ValueKind == JsonValueKind.String
                                     ? fi.GetString()
                                     : null;
-                                var toInclusiveRaw = inner.TryGetProperty("toInclusive", out var ti) && ti.ValueKind == JsonValueKind.String
+                                var toInclusiveRaw = inner.TryGetProperty("To", out var ti) && ti.ValueKind == JsonValueKind.String
                                     ? ti.GetString()
                                     : null;
 
                                 // If the bitmask is missing or not a number, 62 is used. If
                                 // intervalMs is missing, 60000 is used, which is one minute.
-                                var weekdayBitmask = inner.TryGetProperty("weekDayBitmask", out var wdb) && wdb.ValueKind == JsonValueKind.Number
+                                var weekdayBitmask = inner.TryGetProperty("WeekDayBitmask", out var wdb) && wdb.ValueKind == JsonValueKind.Number
                                     ? wdb.GetInt32()
                                     : 62;
-                                var intervalMs = inner.TryGetProperty("intervalMs", out var ims) && ims.ValueKind == JsonValueKind.Number
+                                var intervalMs = inner.TryGetProperty("MinTimeSinceLastFireMs", out var ims) && ims.ValueKind == JsonValueKind.Number
                                     ? ims.GetInt32()
                                     : 60000;
 
@@ -429,7 +435,7 @@ public sealed class FendeVoExportService
                                 triggersSpec.Add(new
                                 {
                                     key = trigKey,
-                                    kind = "schedule",
+                                    type = "schedule",
                                     name = trig.TriggerName,
                                     indicator_key = indicatorKey,
                                     schedule_type = "every_minute_in_backtest_range",
@@ -438,7 +444,7 @@ public sealed class FendeVoExportService
                                     session_start = sessionStart,
                                     session_end = sessionEnd,
                                     weekday_bitmask = weekdayBitmask,
-                                    interval_minutes = intervalMinutes,
+                                    grid_interval_minutes = intervalMinutes,
                                     fire_type = fireType
                                 });
                                 continue;
@@ -449,12 +455,12 @@ public sealed class FendeVoExportService
                                 triggersSpec.Add(new
                                 {
                                     key = trigKey,
-                                    kind = "date_range",
+                                    type = "date_range",
                                     name = trig.TriggerName,
                                     indicator_key = indicatorKey,
-                                    from_date = inner.TryGetProperty("fromDate", out var f) ? f.GetString() : null,
-                                    to_date = inner.TryGetProperty("toDate", out var t) ? t.GetString() : null,
-                                    times_of_day = inner.TryGetProperty("timesOfDay", out var times) && times.ValueKind == JsonValueKind.Array
+                                    from_date = inner.TryGetProperty("From", out var f) ? f.GetString() : null,
+                                    to_date = inner.TryGetProperty("To", out var t) ? t.GetString() : null,
+                                    times_of_day = inner.TryGetProperty("TimesOfDay", out var times) && times.ValueKind == JsonValueKind.Array
                                         ? times.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToArray()
                                         : Array.Empty<string>(),
                                     fire_type = fireType
@@ -467,10 +473,10 @@ public sealed class FendeVoExportService
                                 triggersSpec.Add(new
                                 {
                                     key = trigKey,
-                                    kind = "simple",
+                                    type = "simple",
                                     name = trig.TriggerName,
                                     indicator_key = indicatorKey,
-                                    timestamps = inner.TryGetProperty("timestamps", out var ts) && ts.ValueKind == JsonValueKind.Array
+                                    timestamps = inner.TryGetProperty("Timestamps", out var ts) && ts.ValueKind == JsonValueKind.Array
                                         ? ts.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToArray()
                                         : Array.Empty<string>(),
                                     fire_type = fireType
@@ -506,10 +512,10 @@ public sealed class FendeVoExportService
                                 triggersSpec.Add(new
                                 {
                                     key = trigKey,
-                                    kind = "condition",
+                                    type = "condition",
                                     name = trig.TriggerName,
                                     indicator_key = indicatorKey,
-                                    depends_on_indicator_key = depKey,
+                                    dependent_indicator_key = depKey,
                                     condition,
                                     interval_ms = intervalMs,
                                     compare_to_value = compareToValue,
@@ -523,13 +529,13 @@ public sealed class FendeVoExportService
                 }
                 catch
                 {
-                    // 6. Unbekannte/fehlerhafte Trigger -> kind = "unknown".
+                    // 6. Unbekannte/fehlerhafte Trigger -> type = "unknown".
                 }
 
                 triggersSpec.Add(new
                 {
                     key = trigKey,
-                    kind = "unknown",
+                    type = "unknown",
                     name = trig.TriggerName,
                     indicator_key = indicatorKey,
                     trigger_json = trig.TriggerJson
@@ -544,7 +550,7 @@ public sealed class FendeVoExportService
             {
                 key = strategyKey,
                 name = strategy.Name,
-                option_symbol = strategy.OptionSymbol,
+                symbol = strategy.OptionSymbol,
                 backtest_start_date = backtestStart,
                 backtest_end_date = backtestEnd,
                 trade_fee = tradeFee,

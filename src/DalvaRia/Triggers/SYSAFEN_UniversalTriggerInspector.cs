@@ -85,7 +85,7 @@ public static class SYSAFEN_UniversalTriggerInspector
             if (innerDoc.ValueKind != JsonValueKind.Object)
                 return null;
 
-            if (!innerDoc.TryGetProperty("innerTriggerType", out var innerTypeEl))
+            if (!innerDoc.TryGetProperty("InnerTriggerType", out var innerTypeEl))
                 return null;
 
             return innerTypeEl.ValueKind == JsonValueKind.String ? innerTypeEl.GetString() : null;

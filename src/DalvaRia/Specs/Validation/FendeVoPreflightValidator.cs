@@ -1219,7 +1219,7 @@ public sealed class FendeVoPreflightValidator
             {
                 indicator_keys_without_triggers = indicatorKeysWithoutTriggers,
                 details = suggestionList,
-                suggestions = pulse01Suggestions.ToArray()
+                fix_suggestions = pulse01Suggestions.ToArray()
             };
             return result;
         }
@@ -1405,7 +1405,7 @@ public sealed class FendeVoPreflightValidator
             result.ErrorDetails = new
             {
                 gates = summaries,
-                suggestions = pulse01Suggestions.ToArray()
+                fix_suggestions = pulse01Suggestions.ToArray()
             };
             return result;
         }
@@ -1454,7 +1454,7 @@ public sealed class FendeVoPreflightValidator
             result.ErrorDetails = new
             {
                 errors = result.ValidationErrors,
-                suggestions = pulse01Suggestions.ToArray()
+                fix_suggestions = pulse01Suggestions.ToArray()
             };
             return result;
         }
@@ -1631,7 +1631,7 @@ public sealed class FendeVoPreflightValidator
                 "Attach schedule+condition to the SAME indicator_key (the pulse gate indicator).",
                 "Schedule alone provides timestamps; condition Equals 1 defines the entry gate."
             },
-            actions = fixes.ToArray()
+            required_triggers = fixes.ToArray()
         };
     }
     private static object BuildDenseScheduleFixSuggestion(string indicatorKey, string reasonCode)
@@ -1647,7 +1647,7 @@ public sealed class FendeVoPreflightValidator
                 "Stateful DSL requires a dense timestamp grid (minute-by-minute).",
                 "Add a schedule trigger with every_minute_in_backtest_range on the same indicator_key."
             },
-            actions = new object[]
+            required_triggers = new object[]
             {
                 new
                 {
