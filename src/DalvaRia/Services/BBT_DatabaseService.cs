@@ -1495,6 +1495,8 @@ public class BBT_DatabaseService : IDisposable
                 // job is reported as failure.
                 if (string.Equals(existingStatus, "queued", StringComparison.OrdinalIgnoreCase))
                 {
+                    // The duplicate reader holds the connection; it is closed before the position query.
+                    await dupReader.DisposeAsync();
                     var position = await GetQueuedPositionAsync(authConn, existingJobId);
                     return new BBT_EnqueueJobResult { Ok = true, JobId = existingJobId, Position = position, Note = "already_queued" };
                 }
