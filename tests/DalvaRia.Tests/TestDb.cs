@@ -16,10 +16,14 @@ public static class TestDb
         new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("BBT_TEST_DB")
             ?? "Server=127.0.0.1;Port=3306;User ID=bbt;Password=bbt_pw;SslMode=Disabled") { Database = database }.ConnectionString;
 
-    public static BBT_StrategyTools Tools(string database = "bbt_user")
+    public static BBT_StrategyTools Tools(string database = "bbt_user", bool allowEveryMinuteSchedule = false)
     {
         var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:UserSchema"] = ConnectionString(database) })
+            .AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["ConnectionStrings:UserSchema"] = ConnectionString(database),
+                ["SYSAFEN_PreflightEnterpriseOptions:AllowEveryMinuteScheduleWithoutThrottling"] = allowEveryMinuteSchedule.ToString()
+            })
             .Build();
         return new ServiceCollection()
             .AddLogging()

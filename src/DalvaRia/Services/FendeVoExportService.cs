@@ -438,7 +438,7 @@ public sealed class FendeVoExportService
                                     type = "schedule",
                                     name = trig.TriggerName,
                                     indicator_key = indicatorKey,
-                                    schedule_type = "every_minute_in_backtest_range",
+                                    schedule = "every_minute_in_backtest_range",
                                     from_date = fromDate,
                                     to_date = toDate,
                                     session_start = sessionStart,
@@ -460,6 +460,8 @@ public sealed class FendeVoExportService
                                     indicator_key = indicatorKey,
                                     from_date = inner.TryGetProperty("From", out var f) ? f.GetString() : null,
                                     to_date = inner.TryGetProperty("To", out var t) ? t.GetString() : null,
+                                    // The builder writes a DateRangeTrigger only for calendar days (weekday time lists become WeekDayTriggers).
+                                    include_weekends = true,
                                     times_of_day = inner.TryGetProperty("TimesOfDay", out var times) && times.ValueKind == JsonValueKind.Array
                                         ? times.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToArray()
                                         : Array.Empty<string>(),
