@@ -374,7 +374,7 @@ public sealed class FendeVoExportService
                                     : null;
 
                                 // If the bitmask is missing or not a number, 62 is used. If
-                                // intervalMs is missing, 60000 is used, which is one minute.
+                                // MinTimeSinceLastFireMs is missing, 60000 is used, which is one minute.
                                 var weekdayBitmask = inner.TryGetProperty("WeekDayBitmask", out var wdb) && wdb.ValueKind == JsonValueKind.Number
                                     ? wdb.GetInt32()
                                     : 62;

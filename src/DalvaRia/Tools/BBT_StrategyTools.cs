@@ -99,7 +99,7 @@ public sealed class BBT_StrategyTools
     [McpServerTool(Name = "delete_strategy"), Description("Deletes a strategy with its leg groups, legs, indicators and triggers; needs allow_deletes=true in context_json.")]
     public async Task<string> DeleteStrategyAsync(long strategy_id, string? context_json = null)
     {
-        if (DeletesDenied(context_json, out var denied)) return denied;
+        if (DeletesDenied(context_json) is { } denied) return denied;
         return await _databaseService.DeleteStrategyAsync(strategy_id)
             ? BBT_ToolResult.Ok("strategy", strategy_id, null, null, null, null, new { deleted = true })
             : NotFound("Strategie", strategy_id);
@@ -183,7 +183,7 @@ public sealed class BBT_StrategyTools
     [McpServerTool(Name = "delete_portfolio"), Description("Deletes a portfolio; needs allow_deletes=true in context_json.")]
     public async Task<string> DeletePortfolioAsync(long portfolio_id, string? context_json = null)
     {
-        if (DeletesDenied(context_json, out var denied)) return denied;
+        if (DeletesDenied(context_json) is { } denied) return denied;
         return await _databaseService.DeletePortfolioAsync(portfolio_id)
             ? BBT_ToolResult.Ok("portfolio", portfolio_id, null, null, null, null, new { deleted = true })
             : NotFound("Portfolio", portfolio_id);
@@ -206,7 +206,7 @@ public sealed class BBT_StrategyTools
     [McpServerTool(Name = "remove_run_from_portfolio"), Description("Removes a run from a portfolio; needs allow_deletes=true in context_json.")]
     public async Task<string> RemoveRunFromPortfolioAsync(long portfolio_id, long run_id, string? context_json = null)
     {
-        if (DeletesDenied(context_json, out var denied)) return denied;
+        if (DeletesDenied(context_json) is { } denied) return denied;
         var removed = await _databaseService.RemoveRunFromPortfolioAsync(portfolio_id, run_id);
         return BBT_ToolResult.Ok("portfolio_run", portfolio_id, null, null, null, null, new { run_id, removed });
     }
@@ -214,15 +214,16 @@ public sealed class BBT_StrategyTools
     [McpServerTool(Name = "remove_all_runs_from_portfolio"), Description("Removes every run from a portfolio; needs allow_deletes=true in context_json.")]
     public async Task<string> RemoveAllRunsFromPortfolioAsync(long portfolio_id, string? context_json = null)
     {
-        if (DeletesDenied(context_json, out var denied)) return denied;
+        if (DeletesDenied(context_json) is { } denied) return denied;
         var removed = await _databaseService.RemoveAllRunsFromPortfolioAsync(portfolio_id);
         return BBT_ToolResult.Ok("portfolio_run", portfolio_id, null, null, null, null, new { removed });
     }
 
-    private static bool DeletesDenied(string? contextJson, out string denied)
+    private static string? DeletesDenied(string? contextJson)
     {
-        denied = BBT_ToolResult.Error("POLICY_DENIED", "Löschen ist nur mit allow_deletes=true erlaubt (expliziter Lösch-Intent).");
-        return BBT_ApplyContext.TryParse(contextJson)?.AllowDeletes != true;
+        return BBT_ApplyContext.TryParse(contextJson)?.AllowDeletes == true
+            ? null
+            : BBT_ToolResult.Error("POLICY_DENIED", "Löschen ist nur mit allow_deletes=true erlaubt (expliziter Lösch-Intent).");
     }
 
     private static string NotFound(string entity, long id)
