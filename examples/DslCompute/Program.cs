@@ -25,7 +25,7 @@ try
     }
     return 0;
 }
-catch (ArgumentException ex)
+catch (Exception ex) when (ex is ArgumentException or NotSupportedException)
 {
     Console.Error.WriteLine(ex.Message);
     return 1;

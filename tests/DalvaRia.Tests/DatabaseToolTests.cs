@@ -101,7 +101,7 @@ public class DatabaseToolTests
         var runId = SeedRun(strategyId);
         TestDb.Sql("INSERT INTO group_run (run_id, leg_group_id, quantity, open_ts, close_ts, open_signed_mid, close_signed_mid, fees) VALUES (@p0, @p1, 2, '2024-01-02 10:00', '2024-01-02 15:00', 1.50, 0.40, 2.6)", runId, groupWithStop);
         var plainRun = Convert.ToInt64(TestDb.Sql("INSERT INTO group_run (run_id, leg_group_id, quantity, open_ts, close_ts, open_signed_mid) VALUES (@p0, @p1, 1, '2024-01-03 10:00', '2024-01-03 15:00', 1.00)", runId, groupPlain));
-        TestDb.Sql("INSERT INTO leg_run (group_run_id, leg_id, close_ts, open_mid, close_mid, exit_price, strike_value) VALUES (@p0, @p1, '2024-01-03 15:00', 2.00, 0.50, 0.50, 4700)", plainRun, legSell);
+        TestDb.Sql("INSERT INTO leg_run (group_run_id, leg_id, close_ts, open_mid, close_mid, exit_price, strike_value) VALUES (@p0, @p1, '2024-01-03 14:00', 2.00, 0.50, 0.50, 4700)", plainRun, legSell);
         TestDb.Sql("INSERT INTO leg_run (group_run_id, leg_id, close_ts, open_mid, close_mid, exit_price, strike_value) VALUES (@p0, @p1, '2024-01-03 15:00', 1.00, 0.02, 0.02, 4690)", plainRun, legBuy);
 
         var payload = TestDb.Json(await TestDb.Tools().GetRunTradesForStatisticsAsync(runId)).GetProperty("details");
