@@ -100,4 +100,30 @@ public class ApplyExportToolTests
         Assert.True(pruned.GetProperty("ok").GetBoolean(), pruned.ToString());
         Assert.Equal(0L, Convert.ToInt64(TestDb.Sql("SELECT COUNT(*) FROM leg l JOIN leg_group g ON g.id = l.group_id WHERE g.strategy_id = @p0", strategyId)));
     }
+
+    [Fact]
+    public async Task Apply_MovesScheduleFromRedundantDataHostToTheDslIndicator()
+    {
+        var key = TestDb.UniqueKey("host");
+        var spec = """
+            {"strategy":{"key":"KEY","name":"KEY","symbol":"SPXW","backtest_start_date":"2024-04-01","backtest_end_date":"2024-04-30"},
+             "leg_groups":[{"key":"g","name":"G","quantity":1}],
+             "legs":[{"key":"s","group_key":"g","execution_type":"Sell","option_type":"P","criterion_name":"Delta","criterion_value1":-0.1}],
+             "indicators":[{"key":"spx","name":"SPX host","kind":"data","data_source":"SPX_MINUTE"},
+               {"key":"sig","name":"Above","kind":"dsl","dsl_json":{"dslSpec":{"outputType":"Bool","expression":{"kind":"gt","left":{"kind":"source","data_source":"SPX_MINUTE","field":"close"},"right":{"kind":"const","value":5000}}}}}],
+             "triggers":[{"key":"t","name":"Entry","type":"weekday","indicator_key":"spx","from_date":"2024-04-01","to_date":"2024-04-30","weekday_bitmask":62,"times_of_day":["10:00"]},
+               {"key":"c","name":"Gate","type":"condition","indicator_key":"sig","dependent_indicator_key":"spx","condition":"Equals","compare_to_value":true,"target_value":1}]}
+            """.Replace("KEY", key);
+        var tools = TestDb.Tools();
+
+        var result = TestDb.Json(await tools.ApplyAsync(spec));
+
+        Assert.True(result.GetProperty("ok").GetBoolean(), result.ToString());
+        Assert.Contains(result.GetProperty("warnings").EnumerateArray(), w => w.GetString()!.Contains("schedule-host 'spx'"));
+        var exported = TestDb.Json(await tools.ExportStrategySpecAsync(result.GetProperty("data").GetProperty("strategy_id").GetInt64())).GetProperty("details").GetProperty("spec");
+        Assert.Equal("sig", Assert.Single(exported.GetProperty("indicators").EnumerateArray()).GetProperty("key").GetString());
+        var triggers = exported.GetProperty("triggers").EnumerateArray().ToDictionary(t => t.GetProperty("key").GetString()!);
+        Assert.Equal("sig", triggers["t"].GetProperty("indicator_key").GetString());
+        Assert.Equal("sig", triggers["c"].GetProperty("dependent_indicator_key").GetString());
+    }
 }

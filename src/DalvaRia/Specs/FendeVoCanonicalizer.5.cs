@@ -607,7 +607,7 @@ public static partial class FendeVoCanonicalizer
             if (string.IsNullOrWhiteSpace(key))
                 continue;
 
-            if (IsAlways1Indicator(io))
+            if (IsScheduleHostIndicator(io))
                 scheduleHostKeys.Add(key);
         }
 

@@ -184,6 +184,17 @@ public static partial class FendeVoCanonicalizer
         return (keyOrName ?? "").Trim().StartsWith("pulse_indicator", StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// A schedule host as the preflight defines one: a data indicator on SPX_MINUTE/SPX_SECOND or
+    /// the constant-1 DSL indicator.
+    /// </summary>
+    private static bool IsScheduleHostIndicator(JsonObject indicator)
+    {
+        if (string.Equals(ReadTrimmedString(indicator, "kind"), "data", StringComparison.OrdinalIgnoreCase))
+            return ReadTrimmedString(indicator, "data_source").ToUpperInvariant() is "SPX_MINUTE" or "SPX_SECOND";
+        return IsAlways1Indicator(indicator);
+    }
+
     private static bool IsAlways1Indicator(JsonObject indicator)
     {
         if (!string.Equals(ReadTrimmedString(indicator, "kind"), "dsl", StringComparison.OrdinalIgnoreCase)) return false;
