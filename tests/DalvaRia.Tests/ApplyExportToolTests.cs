@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using DalvaRia.Triggers;
 
 namespace DalvaRia.Tests;
@@ -52,6 +53,22 @@ public class ApplyExportToolTests
         Assert.False(result.GetProperty("ok").GetBoolean());
         Assert.Equal("VALIDATION_ERROR", result.GetProperty("error").GetProperty("code").GetString());
         Assert.Equal(0L, Convert.ToInt64(TestDb.Sql("SELECT COUNT(*) FROM strategy WHERE name = @p0", key)));
+    }
+
+    [Fact]
+    public async Task Apply_SourceOnlyDslIsRefusedWithADataIndicatorThatApplies()
+    {
+        var tools = TestDb.Tools();
+        var spec = JsonNode.Parse(BasicSpec(TestDb.UniqueKey("fix")).Replace(EmaIndicator,
+            """,{"key":"ind_ema","name":"FED","kind":"dsl","dsl_json":{"dslSpec":{"outputType":"Decimal","expression":{"kind":"source","data_source":"BBT_EVENT","field":"4"}}}}"""))!;
+
+        var refused = TestDb.Json(await tools.ApplyAsync(spec.ToJsonString()));
+        var error = refused.GetProperty("error");
+        Assert.Equal("SPEC_DSL_SHOULD_BE_DATA_INDICATOR", error.GetProperty("code").GetString());
+        spec["indicators"]![1] = JsonNode.Parse(error.GetProperty("details").GetProperty("fix").GetProperty("indicator").GetRawText());
+
+        var applied = TestDb.Json(await tools.ApplyAsync(spec.ToJsonString()));
+        Assert.True(applied.GetProperty("ok").GetBoolean(), applied.ToString());
     }
 
     [Fact]

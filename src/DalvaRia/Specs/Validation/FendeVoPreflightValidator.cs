@@ -1840,7 +1840,7 @@ public sealed class FendeVoPreflightValidator
                     kind = "data",
                     accuracy_ms = accuracyMs,
                     data_source = "SPX_EMA",
-                    data_field = field
+                    ema_field = field
                 },
                 hint = "SPX_EMA ema_20 bedeutet EMA20 auf Minutenbasis (20-Minuten-EMA), nicht '20 Tage'."
             };
@@ -1864,7 +1864,7 @@ public sealed class FendeVoPreflightValidator
                     kind = "data",
                     accuracy_ms = accuracyMs,
                     data_source = "SPX_SMA",
-                    data_field = field
+                    sma_field = field
                 }
             };
             rejectionReason = $"Indicator '{indicatorKey}' ist nur source(SPX_SMA, field='{field}'). Das muss im Spec ein DataIndicator sein.";
@@ -1914,7 +1914,7 @@ public sealed class FendeVoPreflightValidator
                     kind = "data",
                     accuracy_ms = accuracyMs,
                     data_source = "BBT_EVENT",
-                    data_field = eventIndex
+                    event_typ_id = eventIndex
                 }
             };
             rejectionReason = $"Indicator '{indicatorKey}' ist nur source(BBT_EVENT, field='{field}'). Das muss im Spec ein DataIndicator sein.";
