@@ -365,8 +365,9 @@ public class CanonicalizerTests
     {
         var level = """{"kind":"const","value":4800}""";
         string Cmp(string op, string left, string right) => Fill("""{"kind":"binary","op":"@0","left":@1,"right":@2}""", op, left, right);
-        string Exit(string previousField) => Fill("""{"dslSpec":{"outputType":"Bool","expression":{"kind":"binary","op":"and","left":@0,"right":@1}}}""",
-            Cmp("gt", Close, level), Cmp("lt", Fill("""{"kind":"shift","offset":{"minutes":1},"expr":@0}""", Close.Replace("close", previousField)), level));
+        string Previous(string field) => Fill("""{"kind":"shift","offset":{"minutes":1},"expr":@0}""", Close.Replace("close", field));
+        string And(string left, string right) => Fill("""{"dslSpec":{"outputType":"Bool","expression":{"kind":"binary","op":"and","left":@0,"right":@1}}}""", left, right);
+        string Exit(string previousField) => And(Cmp("gt", Close, level), Cmp("lt", Previous(previousField), level));
         var spec = Fill("""{"leg_groups":[{"key":"g","dsl_exit_json":@0}],"legs":[{"key":"l","dsl_exit_json":@1}]}""", Exit("close"), System.Text.Json.JsonSerializer.Serialize(Exit("close")));
 
         var (rewritten, warnings) = Rewrite(FendeVoCanonicalizer.TryCanonicalizeFixExitCrossDown, spec);
@@ -379,5 +380,8 @@ public class CanonicalizerTests
         }
         Assert.Equal(2, warnings.Count);
         Unchanged(FendeVoCanonicalizer.TryCanonicalizeFixExitCrossDown, Fill("""{"leg_groups":[{"key":"g","dsl_exit_json":@0}]}""", Exit("open")));
+        // level first: "4800 < previous close and 4800 >= close" is already a cross-down
+        Unchanged(FendeVoCanonicalizer.TryCanonicalizeFixExitCrossDown, Fill("""{"leg_groups":[{"key":"g","dsl_exit_json":@0}]}""",
+            And(Cmp("lt", level, Previous("close")), Cmp("gte", level, Close))));
     }
 }

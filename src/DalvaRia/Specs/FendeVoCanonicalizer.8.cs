@@ -501,8 +501,9 @@ public static partial class FendeVoCanonicalizer
     }
 
     /// <summary>
-    /// A comparison of the previous position (at least one operand is a shift) yields a clone of
-    /// the same comparison at the current position (shifts removed).
+    /// A comparison whose left operand is the previous position (a shift) yields a clone of the
+    /// same comparison at the current position (shifts removed). Only with the shift on the left
+    /// does "previous gt, current lte" read as a cross-down.
     /// </summary>
     private static bool GetPriceTspPosMatchingPeakFactorClone(JsonObject comparison, out JsonObject currentPositionClone)
     {
@@ -510,7 +511,7 @@ public static partial class FendeVoCanonicalizer
         if (!IsComparisonNode(comparison)) return false;
         var left = (JsonObject)comparison["left"]!;
         var right = (JsonObject)comparison["right"]!;
-        if (!ReadKind(left).Equals("shift", StringComparison.OrdinalIgnoreCase) && !ReadKind(right).Equals("shift", StringComparison.OrdinalIgnoreCase))
+        if (!ReadKind(left).Equals("shift", StringComparison.OrdinalIgnoreCase))
             return false;
 
         currentPositionClone = new JsonObject { ["left"] = Unshift(left), ["right"] = Unshift(right) };
