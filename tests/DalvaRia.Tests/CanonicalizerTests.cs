@@ -185,16 +185,19 @@ public class CanonicalizerTests
     [Fact]
     public void EveryMinuteScheduleNamedLikeTime_BecomesWeekdayPoint()
     {
-        var (spec, warnings) = Rewrite(FendeVoCanonicalizer.TryCanonicalizeEveryMinuteScheduleNamedLikeTimeToWeekdayPoint, """
+        const string template = """
             {"enterprise_policy":{"canonicalize_every_minute_named_like_time_to_weekday":true},
              "strategy":{"key":"s","backtest_start_date":"2024-01-02","backtest_end_date":"2024-02-01"},
-             "triggers":[{"key":"entry_0945","type":"schedule","schedule":"every_minute"}]}
-            """);
+             "triggers":[{"key":"@0","type":"schedule","schedule":"every_minute"}]}
+            """;
+        var (spec, warnings) = Rewrite(FendeVoCanonicalizer.TryCanonicalizeEveryMinuteScheduleNamedLikeTimeToWeekdayPoint, Fill(template, "entry_09:45"));
 
         var trigger = Single(spec, "triggers");
         Assert.Equal("weekday", (string?)trigger["type"]);
         Assert.Equal("09:45", (string?)trigger["times_of_day"]![0]);
         Assert.Contains("09:45", warnings[0]);
+        // only HH:mm, as the preflight reads it: a year or a period in a key is no clock time
+        Unchanged(FendeVoCanonicalizer.TryCanonicalizeEveryMinuteScheduleNamedLikeTimeToWeekdayPoint, Fill(template, "grid_2024"));
     }
 
     [Fact]

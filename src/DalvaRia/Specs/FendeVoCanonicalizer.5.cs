@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using DalvaRia.Specs.Validation;
 
 namespace DalvaRia.Specs;
 
@@ -506,7 +507,8 @@ public static partial class FendeVoCanonicalizer
             var name = o["name"]?.GetValue<string>();
             var key = o["key"]?.GetValue<string>();
             // The name takes precedence over the key.
-            var timeStr = TryGetClockFromName(name) ?? TryGetClockFromName(key);
+            if (!FendeVoPreflightValidator.TryParseReadableTime(name ?? "", out var timeStr))
+                FendeVoPreflightValidator.TryParseReadableTime(key ?? "", out timeStr);
             if (string.IsNullOrWhiteSpace(timeStr))
                 continue;
 

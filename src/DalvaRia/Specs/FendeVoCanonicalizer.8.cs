@@ -381,18 +381,6 @@ public static partial class FendeVoCanonicalizer
         return true;
     }
 
-    private static readonly Regex ClockInNameRegex = new Regex(@"(?<!\d)([01]?\d|2[0-3])[:h.]?([0-5]\d)(?!\d)", RegexOptions.Compiled);
-
-    /// <summary>
-    /// A clock time in a trigger's name or key ("entry_1030", "Entry 9:45") as HH:mm, else null.
-    /// </summary>
-    private static string? TryGetClockFromName(string? nameOrKey)
-    {
-        if (string.IsNullOrWhiteSpace(nameOrKey)) return null;
-        var m = ClockInNameRegex.Match(nameOrKey);
-        return m.Success ? $"{int.Parse(m.Groups[1].Value):00}:{m.Groups[2].Value}" : null;
-    }
-
     // ---------- user message (DTE, stop loss / take profit) ----------
 
     private static readonly Regex DteRangeRegex = new Regex(@"(\d{1,3})\s*(?:-|–|to|bis)\s*(\d{1,3})\s*-?\s*dte\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
