@@ -745,13 +745,14 @@ namespace PelviTec
             // Such input surfaces as that exception rather than as an ArgumentException.
             if (ruleElement.TryGetProperty("min_dte_days", out var jMin) && jMin.ValueKind == JsonValueKind.Number)
                 minDte = jMin.GetInt32();
+            maxDte = minDte;
             if (ruleElement.TryGetProperty("max_dte_days", out var jMax) && jMax.ValueKind == JsonValueKind.Number)
                 maxDte = jMax.GetInt32();
 
-            // min_dte_days and max_dte_days are read independently, and each defaults to 0. So min
-            // 3 on its own gives maxDte 0, and the swap below turns that into the range 0..3. Min
-            // 5 with max 2 becomes 2..5. If both values are zero or negative, this branch is
-            // skipped and the 0DTE fallback applies.
+            // A missing min_dte_days defaults to 0 and a missing max_dte_days to the minimum. So
+            // min 3 on its own gives the range 3..3, and max 3 on its own 0..3. Min 5 with max 2
+            // becomes 2..5. If both values are zero or negative, this branch is skipped and the
+            // 0DTE fallback applies.
             if (maxDte > 0 || minDte > 0)
             {
                 if (maxDte < minDte)
@@ -774,11 +775,11 @@ namespace PelviTec
 
             // 2) ATM (bestehend)
             var mode = GetString(ruleElement, "strike_mode") ?? "ATM";
-            // Every strike_mode value, including unrecognized ones, yields ATM.
+            // ATM is the only strike_mode; any other value is rejected like an unknown quote_field.
             return mode.Trim().ToUpperInvariant() switch
             {
                 "ATM" => new BBT_DslOptionStrikeAtTheMoney(),
-                _ => new BBT_DslOptionStrikeAtTheMoney()
+                _ => throw new ArgumentException($"rule.strike_mode unbekannt: '{mode}'.")
             };
         }
 

@@ -20,30 +20,29 @@ namespace PelviTec
             // session_open/session_close. The last valid key present wins.
             if(sessionElement.TryGetProperty("open", out JsonElement openElement) && openElement.ValueKind == JsonValueKind.String)
             {
-                // On failure TryParse writes midnight into the variable, overwriting the earlier
-                // value unless a later key sets it again.
-                TimeOnly.TryParse(openElement.GetString(), out sessionOpen);
+                // A value that does not parse leaves the earlier one in place.
+                if (TimeOnly.TryParse(openElement.GetString(), out var parsedOpen)) sessionOpen = parsedOpen;
             }
             if(sessionElement.TryGetProperty("close", out JsonElement closeElement) && closeElement.ValueKind == JsonValueKind.String)
             {
-                TimeOnly.TryParse(closeElement.GetString(), out sessionClose);
+                if (TimeOnly.TryParse(closeElement.GetString(), out var parsedClose)) sessionClose = parsedClose;
             }
             if(sessionElement.TryGetProperty("sessionOpen", out JsonElement sessionOpenElement) && sessionOpenElement.ValueKind == JsonValueKind.String)
             {
-                TimeOnly.TryParse(sessionOpenElement.GetString(), out sessionOpen);
+                if (TimeOnly.TryParse(sessionOpenElement.GetString(), out var parsedOpen)) sessionOpen = parsedOpen;
             }
             if(sessionElement.TryGetProperty("sessionClose", out JsonElement sessionCloseElement) && sessionCloseElement.ValueKind == JsonValueKind.String)
             {
-                TimeOnly.TryParse(sessionCloseElement.GetString(), out sessionClose);
+                if (TimeOnly.TryParse(sessionCloseElement.GetString(), out var parsedClose)) sessionClose = parsedClose;
             }
 
             if(sessionElement.TryGetProperty("session_open", out JsonElement sessionOpenSnake) && sessionOpenSnake.ValueKind == JsonValueKind.String)
             {
-                TimeOnly.TryParse(sessionOpenSnake.GetString(), out sessionOpen);
+                if (TimeOnly.TryParse(sessionOpenSnake.GetString(), out var parsedOpen)) sessionOpen = parsedOpen;
             }
             if(sessionElement.TryGetProperty("session_close", out JsonElement sessionCloseSnake) && sessionCloseSnake.ValueKind == JsonValueKind.String)
             {
-                TimeOnly.TryParse(sessionCloseSnake.GetString(), out sessionClose);
+                if (TimeOnly.TryParse(sessionCloseSnake.GetString(), out var parsedClose)) sessionClose = parsedClose;
             }
 
             return new BBT_DslSessionSpec(sessionOpen, sessionClose);

@@ -44,6 +44,7 @@ namespace PelviTec
         private static AutoResetEvent _logEvent = new AutoResetEvent(false);
         private static Thread _loggerThread;
         private static DateTime? _lastLogNow = null;
+        private static readonly object _lastLogLock = new object();
 
         //set log type for specific log file and start loggin tread
         public static void InitFileLogger(string logFilePath, LOGTYPE logTypeMask) {
@@ -74,11 +75,16 @@ namespace PelviTec
             if(!_isInit)
                 InitFileLogger("default", LOGTYPE.ALL);
             if((_logTypeMask & (int)logType) != 0) { // Check if the log type is enabled
-                var now = DateTime.Now;
+                DateTime now;
+                double timeFromLastLog;
                 // The gap is measured from the previous accepted message on any thread. The first
-                // shows +0ms, and two messages 250 ms apart show +0ms then +250ms.
-                double timeFromLastLog = _lastLogNow.HasValue ? (now - _lastLogNow.Value).TotalMilliseconds : 0;
-                _lastLogNow = now;
+                // shows +0ms, and two messages 250 ms apart show +0ms then +250ms. The lock keeps
+                // concurrent callers from reading or writing _lastLogNow halfway.
+                lock(_lastLogLock) {
+                    now = DateTime.Now;
+                    timeFromLastLog = _lastLogNow.HasValue ? (now - _lastLogNow.Value).TotalMilliseconds : 0;
+                    _lastLogNow = now;
+                }
                 var nowS = now.ToString("yyyyMMddHHmmssfff");
                 _logQueue.Enqueue(logType.ToString() + " " + nowS + " +" + Math.Round(timeFromLastLog) + "ms :" + message + ""); // Add to queue
                 

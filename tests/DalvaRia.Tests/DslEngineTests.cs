@@ -61,6 +61,13 @@ public class DslEngineTests
             """, "2031-03-04", "2031-03-04");
 
         Assert.Equal(new decimal?[] { 3.25m, 3.75m }, Series(result.Main));
+
+        var minOnly = Compute("""
+            {"session":{"open":"09:30","close":"09:31"},
+             "expression":{"kind":"option_quote","field":"mid","granularity":"MINUTE",
+                           "selector":{"kind":"rule","rule":{"symbol":"SPXW","option_type":"P","min_dte_days":1}}}}
+            """, "2031-03-04", "2031-03-04");
+        Assert.Equal(new decimal?[] { 20.25m, 20.75m }, Series(minOnly.Main));
     }
 
     [Fact]
