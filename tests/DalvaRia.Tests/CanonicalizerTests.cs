@@ -321,6 +321,10 @@ public class CanonicalizerTests
         Assert.Equal("15:55", (string?)spec["leg_groups"]![0]!["early_exit_time"]);
         Assert.Equal("t_entry", (string?)Single(spec, "triggers")["key"]);
         Assert.Contains("15:55", warnings[0]);
+
+        Unchanged(FendeVoCanonicalizer.TryCanonicalizeExitTimeTriggersToLegGroupEarlyExit, """
+            {"leg_groups":[{"key":"g"}],"triggers":[{"key":"exit_close","type":"weekday","times_of_day":["15:55"]}]}
+            """);
     }
 
     [Fact]

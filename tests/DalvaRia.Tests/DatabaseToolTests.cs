@@ -102,7 +102,7 @@ public class DatabaseToolTests
         TestDb.Sql("INSERT INTO group_run (run_id, leg_group_id, quantity, open_ts, close_ts, open_signed_mid, close_signed_mid, fees) VALUES (@p0, @p1, 2, '2024-01-02 10:00', '2024-01-02 15:00', 1.50, 0.40, 2.6)", runId, groupWithStop);
         var plainRun = Convert.ToInt64(TestDb.Sql("INSERT INTO group_run (run_id, leg_group_id, quantity, open_ts, close_ts, open_signed_mid) VALUES (@p0, @p1, 1, '2024-01-03 10:00', '2024-01-03 15:00', 1.00)", runId, groupPlain));
         TestDb.Sql("INSERT INTO leg_run (group_run_id, leg_id, close_ts, open_mid, close_mid, exit_price, strike_value) VALUES (@p0, @p1, '2024-01-03 14:00', 2.00, 0.50, 0.50, 4700)", plainRun, legSell);
-        TestDb.Sql("INSERT INTO leg_run (group_run_id, leg_id, close_ts, open_mid, close_mid, exit_price, strike_value) VALUES (@p0, @p1, '2024-01-03 15:00', 1.00, 0.02, 0.02, 4690)", plainRun, legBuy);
+        TestDb.Sql("INSERT INTO leg_run (group_run_id, leg_id, close_ts, open_mid, close_mid, exit_price, fees, strike_value) VALUES (@p0, @p1, '2024-01-03 15:00', 1.00, 0.02, 0.02, 2.0, 4690)", plainRun, legBuy);
 
         var payload = TestDb.Json(await TestDb.Tools().GetRunTradesForStatisticsAsync(runId)).GetProperty("details");
 
@@ -113,7 +113,7 @@ public class DatabaseToolTests
         Assert.Equal(217, trades[0].GetProperty("Pnl").GetDouble());           // (1.50 - 0.40) * 2 * 100 - 2.6, rounded
         Assert.Equal("group", trades[0].GetProperty("ExitType").GetString());
         Assert.Equal(150, trades[1].GetProperty("Pnl").GetDouble());           // sell leg: (2.00 - 0.50) * 100
-        Assert.Equal(-100, trades[2].GetProperty("Pnl").GetDouble());          // buy leg expires worthless: exit 0
+        Assert.Equal(-102, trades[2].GetProperty("Pnl").GetDouble());          // buy leg expires worthless: (0 - 1.00) * 100 - 2.0 fees
         Assert.Equal(4690, trades[2].GetProperty("StrikeValue").GetDouble());
     }
 }

@@ -2107,10 +2107,10 @@ public class BBT_DatabaseService : IDisposable
                 var basePnl = (openMid - exitPrice - slippage) * quantity * multiplier - fees;
                 // For sell legs: PnL is positive when exit_price < open_mid
                 // For buy legs: PnL is positive when exit_price > open_mid
-                // Flip sign for Buy legs
+                // Flip the price difference for Buy legs; slippage and fees stay costs
                 if (string.Equals(executionType, "Buy", StringComparison.OrdinalIgnoreCase))
                 {
-                    basePnl = -basePnl;
+                    basePnl = (exitPrice - openMid - slippage) * quantity * multiplier - fees;
                 }
                 basePnl = Math.Round(basePnl, 0, MidpointRounding.AwayFromZero);
 

@@ -631,12 +631,14 @@ public sealed class FendeVoApplyService
                 {
                     // Repair notes go to the preflight warnings and to `auto_repairs`. That way
                     // they show up both in the result's warnings and as a separate list.
-                    preflight.Warnings.Add(note);
                     autoRepairNotes.Add(note);
                 }
 
                 spec = repairedSpec;
                 preflight = _preflightValidator.Validate(spec);
+                // The new preflight result starts without them, so every round's notes are added again.
+                foreach (var note in autoRepairNotes)
+                    preflight.Warnings.Add(note);
                 if (preflight.IsOk)
                     break;
             }

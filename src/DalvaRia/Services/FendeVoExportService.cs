@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using DalvaRia.Tools;
 using Microsoft.Extensions.Logging;
@@ -127,7 +128,7 @@ public sealed class FendeVoExportService
                 dsl_exit_json = legGroupDslExit,
                 early_exit_ms_legacy = lg.EarlyExitMs,
                 early_exit_time = lg.EarlyExitMs.HasValue
-                    ? TimeOnly.FromTimeSpan(TimeSpan.FromMilliseconds(lg.EarlyExitMs.Value)).ToString("HH:mm")
+                    ? TimeOnly.FromTimeSpan(TimeSpan.FromMilliseconds(lg.EarlyExitMs.Value)).ToString("HH:mm", CultureInfo.InvariantCulture)
                     : null
             });
         }
@@ -424,13 +425,13 @@ public sealed class FendeVoExportService
                                 // The range and the session window are both derived from the same
                                 // two timestamps. For example, fromInclusive 2024-01-02 09:30 and
                                 // toInclusive 2024-03-01 16:00 give from_date 2024-01-02, to_date
-                                // 2024-03-01, session_start 09:30 and session_end 16:00. The
-                                // format strings use the current culture's calendar.
-                                var fromDate = fromInclusive.ToString("yyyy-MM-dd");
-                                var toDate = toInclusive.ToString("yyyy-MM-dd");
+                                // 2024-03-01, session_start 09:30 and session_end 16:00, whatever
+                                // the server's culture.
+                                var fromDate = fromInclusive.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                                var toDate = toInclusive.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-                                var sessionStart = fromInclusive.ToString("HH:mm");
-                                var sessionEnd = toInclusive.ToString("HH:mm");
+                                var sessionStart = fromInclusive.ToString("HH:mm", CultureInfo.InvariantCulture);
+                                var sessionEnd = toInclusive.ToString("HH:mm", CultureInfo.InvariantCulture);
 
                                 triggersSpec.Add(new
                                 {

@@ -538,10 +538,10 @@ public static partial class FendeVoCanonicalizer
 
             // Type and schedule are matched after trimming and lowercasing, so "Schedule" and "
             // schedule " both qualify.
-            var type = (trig["type"]?.GetValue<string>() ?? "").Trim().ToLowerInvariant();
+            var type = ReadTrimmedString(trig, "type").ToLowerInvariant();
             if (type != "schedule") continue;
 
-            var sched = (trig["schedule"]?.GetValue<string>() ?? "").Trim().ToLowerInvariant();
+            var sched = ReadTrimmedString(trig, "schedule").ToLowerInvariant();
             if (sched != "every_minute_in_backtest_range") continue;
 
             string? fromD = null;
@@ -561,7 +561,7 @@ public static partial class FendeVoCanonicalizer
             if (needsFrom) trig["from_date"] = bt!.Trim();
             if (needsTo) trig["to_date"] = et!.Trim();
 
-            var key = (trig["key"]?.GetValue<string>() ?? "<missing>").Trim();
+            var key = (trig["key"] is JsonValue kv && kv.TryGetValue<string>(out var ks) ? ks : "<missing>").Trim();
             // One warning is added per filled trigger, followed by a single summary warning after
             // the loop.
             canonicalizationWarnings.Add($"Canonicalization: Filled schedule trigger '{key}' from_date/to_date from strategy backtest range ({bt}..{et}).");
@@ -621,7 +621,7 @@ public static partial class FendeVoCanonicalizer
         {
             if (item is not JsonObject trig) continue;
 
-            var type = (trig["type"]?.GetValue<string>() ?? "").Trim();
+            var type = ReadTrimmedString(trig, "type");
             if (!string.Equals(type, "condition", StringComparison.OrdinalIgnoreCase)) continue;
 
             int? ft = null;
@@ -640,7 +640,7 @@ public static partial class FendeVoCanonicalizer
             if (ft.HasValue && ft.Value != 0) continue;
 
             trig["fire_type"] = 1; // MUST
-            var key = (trig["key"]?.GetValue<string>() ?? "<missing>").Trim();
+            var key = (trig["key"] is JsonValue kv && kv.TryGetValue<string>(out var ks) ? ks : "<missing>").Trim();
             canonicalizationWarnings.Add($"Canonicalization: Defaulted condition trigger '{key}'.fire_type to MUST (1).");
 
             any = true;

@@ -262,11 +262,10 @@ namespace DalvaRia.Specs
                 });
             }
 
-            // Consolidation runs only when all five weekdays Mon..Fri produced an output. With
-            // four weekday indicators, or with one whose expression fails to parse, nothing is
-            // rewritten. Two candidates on the same weekday both add an entry with the same label,
-            // so five entries do not prove five distinct days.
-            if (debugOutputs.Count < 5)
+            // Consolidation runs only when each of the five weekdays Mon..Fri produced exactly one
+            // output. With four weekday indicators, with one whose expression fails to parse, or
+            // with two candidates on the same weekday, nothing is rewritten.
+            if (debugOutputs.Count != 5 || debugOutputs.Select(o => o!["name"]!.GetValue<string>()).Distinct().Count() != 5)
             {
                 return false;
             }

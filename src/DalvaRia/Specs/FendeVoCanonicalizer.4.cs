@@ -483,7 +483,8 @@ namespace DalvaRia.Specs
             }
 
             canonicalSpecJson = rootObj.ToJsonString(new JsonSerializerOptions { WriteIndented = false });
-            return canonicalizationWarnings.Count > 0;
+            // The entry schedule was moved, so the spec changed even when nothing was removed.
+            return true;
         }
         /// <summary>
         /// Removes redundant condition triggers for always-1 indicators whose expect.series is 'pulse_01',

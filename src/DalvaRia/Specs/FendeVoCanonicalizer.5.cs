@@ -212,8 +212,11 @@ public static partial class FendeVoCanonicalizer
                 computedMask |= bit;
             }
 
-            // Only a non-zero computed mask is written. An array with no valid indices leaves
-            // weekday_bitmask absent while the weekdays array is still removed below.
+            // Only a non-zero computed mask is written. An array with no valid indices and no
+            // weekday_bitmask is kept, so the trigger does not lose its day selection.
+            if (computedMask == 0 && existingMask is null)
+                continue;
+
             if (computedMask != 0 && existingMask is null)
             {
                 // Set the computed mask from weekdays.
@@ -232,8 +235,8 @@ public static partial class FendeVoCanonicalizer
                 canonicalizationWarnings.Add($"Canonicalization: Ignored invalid weekday indices [{string.Join(",", invalid)}] in triggers[].weekdays for trigger '{o["key"]?.GetValue<string>() ?? "<missing>"}'.");
             }
 
-            // Every weekday trigger that has a weekdays array loses it here, whatever the branch.
-            // The rewrite therefore counts as a change even when the mask is left untouched.
+            // Every other weekday trigger that has a weekdays array loses it here, whatever the
+            // branch. The rewrite therefore counts as a change even when the mask is left untouched.
             o.Remove("weekdays");
             changed = true;
         }
@@ -276,9 +279,11 @@ public static partial class FendeVoCanonicalizer
 
         try
         {
-            // With no enterprise_policy object, the opt-in is never checked and the rewrite goes
-            // ahead. If any policy read throws, the catch also falls through to the rewrite.
-            if (root["enterprise_policy"] is JsonObject ep)
+            // The rewrite needs an enterprise_policy object that opts in. Without one, or when a
+            // policy read throws, the spec is left as it is.
+            if (root["enterprise_policy"] is not JsonObject ep)
+                return false;
+            else
             {
                 var disableCanon = ep["disable_canonicalizer"]?.GetValue<bool>() ?? false;
                 if (disableCanon)
@@ -287,7 +292,7 @@ public static partial class FendeVoCanonicalizer
                     return false;
                 }
 
-                // When a policy object exists, the rewrite needs an explicit true here.
+                // The rewrite needs an explicit true here.
                 var allow = ep["canonicalize_exit_time_triggers_to_early_exit"]?.GetValue<bool>() ?? false;
                 if (!allow)
                     return false;
@@ -304,7 +309,7 @@ public static partial class FendeVoCanonicalizer
                 }
             }
         }
-        catch { }
+        catch { return false; }
 
         var legGroups = root["leg_groups"] as JsonArray;
         // Requires exactly one leg group, because the target group would be ambiguous otherwise.
@@ -619,6 +624,7 @@ public static partial class FendeVoCanonicalizer
         // Map each schedule host to the indicator that its condition triggers compare against.
         // Hosts with conflicting targets are dropped from the map.
         var replaceMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var conflictingHosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var t in triggers)
         {
             if (t is not JsonObject to)
@@ -642,15 +648,17 @@ public static partial class FendeVoCanonicalizer
             if (string.IsNullOrWhiteSpace(ikey))
                 continue;
 
-            // A host seen with two different targets is removed from the map. A third trigger that
-            // repeats one of those targets adds it back, because the else branch treats the host
-            // as unseen.
+            // A host seen with two different targets is removed from the map and stays out of it,
+            // even when a later trigger repeats one of those targets.
             if (replaceMap.TryGetValue(dependentKey, out var existing))
             {
                 if (!string.Equals(existing, ikey, StringComparison.OrdinalIgnoreCase))
+                {
                     replaceMap.Remove(dependentKey);
+                    conflictingHosts.Add(dependentKey);
+                }
             }
-            else
+            else if (!conflictingHosts.Contains(dependentKey))
             {
                 replaceMap[dependentKey] = ikey;
             }
@@ -742,9 +750,8 @@ public static partial class FendeVoCanonicalizer
 
         foreach (var kv in replaceMap)
         {
-            // removedCount covers all hosts together, so once any host is removed every map entry
-            // reports as removed, even one that is still referenced.
-            if (removedCount > 0)
+            // A host is reported as removed only when no trigger still names it.
+            if (!referenced.Contains(kv.Key))
                 canonicalizationWarnings.Add($"Canonicalization: Removed redundant schedule-host '{kv.Key}' and rewired schedule/condition to '{kv.Value}'.");
             else
                 canonicalizationWarnings.Add($"Canonicalization: Rewired schedule/condition from host '{kv.Key}' to '{kv.Value}' (host could not be removed because it is still referenced).");

@@ -216,11 +216,10 @@ namespace DalvaRia.Specs
                         // When the pulse already has its own condition gate (per
                         // PulseHasGateTrigger), this condition is redundant and is queued for
                         // removal rather than rewired. Triggers without a key cannot be removed
-                        // this way and stay unchanged.
-                        if (!string.IsNullOrWhiteSpace(pulseForIKey) && PulseHasGateTrigger(pulseForIKey, triggers))
+                        // this way and are rewired like the others.
+                        if (!string.IsNullOrWhiteSpace(pulseForIKey) && !string.IsNullOrWhiteSpace(tKey) && PulseHasGateTrigger(pulseForIKey, triggers))
                         {
-                            if (!string.IsNullOrWhiteSpace(tKey))
-                                gateTriggerKeysToRemove.Add(tKey);
+                            gateTriggerKeysToRemove.Add(tKey);
                         }
                         else
                         {

@@ -256,7 +256,7 @@ namespace DalvaRia.Specs
                 if (node is not JsonObject indObj) continue;
 
                 // Kind is trimmed and compared case-insensitively, so " DSL " also qualifies.
-                var kind = (indObj["kind"]?.GetValue<string?>() ?? "").Trim();
+                var kind = ReadTrimmedString(indObj, "kind");
                 if (!string.Equals(kind, "dsl", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
@@ -265,7 +265,7 @@ namespace DalvaRia.Specs
                 var dslNode = indObj["dsl_json"];
                 if (dslNode is null) continue;
 
-                var keyForWarning = (indObj["key"]?.GetValue<string?>() ?? "<missing>").Trim();
+                var keyForWarning = (indObj["key"] is JsonValue kv && kv.TryGetValue<string>(out var ks) ? ks : "<missing>").Trim();
 
                 // Deserialize to JsonElement for normalization, matching other canonicalizer helpers.
                 JsonElement dslEl;
@@ -531,7 +531,7 @@ namespace DalvaRia.Specs
             {
                 if (node is not JsonObject indObj) continue;
 
-                var kind = (indObj["kind"]?.GetValue<string?>() ?? "").Trim();
+                var kind = ReadTrimmedString(indObj, "kind");
                 if (!string.Equals(kind, "dsl", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
@@ -540,7 +540,7 @@ namespace DalvaRia.Specs
                 var dslNode = indObj["dsl_json"];
                 if (dslNode is null) continue;
 
-                var keyForWarning = (indObj["key"]?.GetValue<string?>() ?? "<missing>").Trim();
+                var keyForWarning = (indObj["key"] is JsonValue kv && kv.TryGetValue<string>(out var ks) ? ks : "<missing>").Trim();
 
                 // Deserialize to JsonElement for normalization (matches other canonicalizer helpers).
                 JsonElement dslEl;
