@@ -561,7 +561,7 @@ public static partial class FendeVoCanonicalizer
             if (needsFrom) trig["from_date"] = bt!.Trim();
             if (needsTo) trig["to_date"] = et!.Trim();
 
-            var key = (trig["key"] is JsonValue kv && kv.TryGetValue<string>(out var ks) ? ks : "<missing>").Trim();
+            var key = ReadTrimmedString(trig, "key", "<missing>");
             // One warning is added per filled trigger, followed by a single summary warning after
             // the loop.
             canonicalizationWarnings.Add($"Canonicalization: Filled schedule trigger '{key}' from_date/to_date from strategy backtest range ({bt}..{et}).");
@@ -640,7 +640,7 @@ public static partial class FendeVoCanonicalizer
             if (ft.HasValue && ft.Value != 0) continue;
 
             trig["fire_type"] = 1; // MUST
-            var key = (trig["key"] is JsonValue kv && kv.TryGetValue<string>(out var ks) ? ks : "<missing>").Trim();
+            var key = ReadTrimmedString(trig, "key", "<missing>");
             canonicalizationWarnings.Add($"Canonicalization: Defaulted condition trigger '{key}'.fire_type to MUST (1).");
 
             any = true;

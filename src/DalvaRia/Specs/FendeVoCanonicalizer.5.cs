@@ -281,9 +281,7 @@ public static partial class FendeVoCanonicalizer
         {
             // The rewrite needs an enterprise_policy object that opts in. Without one, or when a
             // policy read throws, the spec is left as it is.
-            if (root["enterprise_policy"] is not JsonObject ep)
-                return false;
-            else
+            if (root["enterprise_policy"] is JsonObject ep)
             {
                 var disableCanon = ep["disable_canonicalizer"]?.GetValue<bool>() ?? false;
                 if (disableCanon)
@@ -307,6 +305,10 @@ public static partial class FendeVoCanonicalizer
                     if (aTrigExit)
                         return false;
                 }
+            }
+            else
+            {
+                return false;
             }
         }
         catch { return false; }
@@ -728,7 +730,6 @@ public static partial class FendeVoCanonicalizer
         }
 
         // Remove rewired hosts that are no longer referenced.
-        var removedCount = 0;
         // Walks backwards so RemoveAt(i) keeps the remaining indices valid. Only hosts in
         // replaceMap are candidates, and only when no trigger still names them after rewiring.
         for (var i = indicators.Count - 1; i >= 0; i--)
@@ -745,7 +746,6 @@ public static partial class FendeVoCanonicalizer
                 continue;
 
             indicators.RemoveAt(i);
-            removedCount++;
         }
 
         foreach (var kv in replaceMap)

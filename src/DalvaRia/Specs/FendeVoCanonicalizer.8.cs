@@ -133,9 +133,10 @@ public static partial class FendeVoCanonicalizer
         return true;
     }
 
-    private static string ReadTrimmedString(JsonObject o, string propertyName)
+    /// <summary>The trimmed string value, or <paramref name="missing"/> when the field is absent or not a string.</summary>
+    private static string ReadTrimmedString(JsonObject o, string propertyName, string missing = "")
     {
-        return o[propertyName] is JsonValue v && v.TryGetValue<string>(out var s) ? s.Trim() : "";
+        return (o[propertyName] is JsonValue v && v.TryGetValue<string>(out var s) ? s : missing).Trim();
     }
 
     private static string ReadKind(JsonObject o)

@@ -265,7 +265,7 @@ namespace DalvaRia.Specs
                 var dslNode = indObj["dsl_json"];
                 if (dslNode is null) continue;
 
-                var keyForWarning = (indObj["key"] is JsonValue kv && kv.TryGetValue<string>(out var ks) ? ks : "<missing>").Trim();
+                var keyForWarning = ReadTrimmedString(indObj, "key", "<missing>");
 
                 // Deserialize to JsonElement for normalization, matching other canonicalizer helpers.
                 JsonElement dslEl;
@@ -540,7 +540,7 @@ namespace DalvaRia.Specs
                 var dslNode = indObj["dsl_json"];
                 if (dslNode is null) continue;
 
-                var keyForWarning = (indObj["key"] is JsonValue kv && kv.TryGetValue<string>(out var ks) ? ks : "<missing>").Trim();
+                var keyForWarning = ReadTrimmedString(indObj, "key", "<missing>");
 
                 // Deserialize to JsonElement for normalization (matches other canonicalizer helpers).
                 JsonElement dslEl;
