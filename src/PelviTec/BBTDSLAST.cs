@@ -1,5 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-
 namespace PelviTec;
 
 public sealed record BBT_DslOptionQuoteExpression(

@@ -1522,7 +1522,7 @@ public static class BBT_DslEngine
     }
 
     /// <summary>
-    /// Miniplan-konforme Variante:
+    /// Variante mit Debug-Ausgaben:
     /// - Main-Output (Dictionary&lt;DateTime,decimal?&gt;) wie bisher
     /// - Debugdaten als Labels (Dictionary&lt;label, Dictionary&lt;DateTime,decimal?&gt;&gt;)
     /// </summary>
@@ -1827,7 +1827,7 @@ WHERE granularity = @granularity
             case BBT_DslOptionQuoteField.Mid:
                 // Mid needs both sides, e.g. bid 1.20 and ask 1.30 give 1.25; a missing bid or ask
                 // gives null.
-                return (bid == null || ask == null) ? null : (decimal?)((bid.Value + ask.Value) / 2.0m);
+                return (bid == null || ask == null) ? null : (bid.Value + ask.Value) / 2.0m;
             case BBT_DslOptionQuoteField.Open:
                 return reader.IsDBNull(5) ? null : reader.GetDecimal(5);
             case BBT_DslOptionQuoteField.High:
@@ -1837,7 +1837,7 @@ WHERE granularity = @granularity
             case BBT_DslOptionQuoteField.Close:
                 return reader.IsDBNull(8) ? null : reader.GetDecimal(8);
             case BBT_DslOptionQuoteField.Volume:
-                return reader.IsDBNull(9) ? null : (decimal)reader.GetInt32(9);
+                return reader.IsDBNull(9) ? null : reader.GetInt32(9);
             case BBT_DslOptionQuoteField.Delta:
                 return reader.IsDBNull(10) ? null : reader.GetDecimal(10);
             case BBT_DslOptionQuoteField.Theta:
@@ -1903,14 +1903,14 @@ WHERE granularity = @granularity
         // 1) Underlying-Zeitreihe über den Backtest-Zeitraum (Context) laden.
         Dictionary<DateTime, decimal?> underlyingSeries = LoadDataSourceSeries(
             dataConnectionString,
-            rule.UnderlyingDataSource!,
+            rule.UnderlyingDataSource,
             field: null,
             startDate: context.BacktestStartDate,
             endDate: context.BacktestEndDate,
             grid.Session);
 
         // 2) expiry range (global)
-        ValueTuple<DateOnly, DateOnly> expiryRange = GetGlobalExpiryRange(context, rule.ExpirySelection);
+        (DateOnly, DateOnly) expiryRange = GetGlobalExpiryRange(context, rule.ExpirySelection);
         // The global range runs from the earliest per-day minimum to the latest per-day maximum,
         // so one contract query covers every trading day.
         DateOnly globalMinExpiry = expiryRange.Item1;
@@ -1918,7 +1918,7 @@ WHERE granularity = @granularity
 
         // 3) relevante Contracts global laden (expiry range, right, symbol)
         char right = rule.OptionType == BBT_DslOptionType.Call ? 'C' : 'P';
-        IReadOnlyList<ValueTuple<long, decimal, DateOnly>> contracts = LoadContractsForExpiryRange(
+        IReadOnlyList<(long, decimal, DateOnly)> contracts = LoadContractsForExpiryRange(
             dataConnectionString,
             rule.Symbol,
             right,
@@ -1926,16 +1926,16 @@ WHERE granularity = @granularity
             globalMaxExpiry);
 
         // 4) Contracts strukturieren: (expiryDate -> strikes sortiert)
-        Dictionary<DateOnly, List<ValueTuple<long, decimal>>> byExpiryStrikes = new Dictionary<DateOnly, List<ValueTuple<long, decimal>>>();
-        foreach (ValueTuple<long, decimal, DateOnly> contract in contracts)
+        Dictionary<DateOnly, List<(long, decimal)>> byExpiryStrikes = new Dictionary<DateOnly, List<(long, decimal)>>();
+        foreach ((long, decimal, DateOnly) contract in contracts)
         {
-            if (!byExpiryStrikes.TryGetValue(contract.Item3, out List<ValueTuple<long, decimal>>? strikeList))
+            if (!byExpiryStrikes.TryGetValue(contract.Item3, out List<(long, decimal)>? strikeList))
             {
-                strikeList = new List<ValueTuple<long, decimal>>();
+                strikeList = new List<(long, decimal)>();
                 byExpiryStrikes[contract.Item3] = strikeList;
             }
 
-            strikeList.Add(new ValueTuple<long, decimal>(contract.Item1, contract.Item2));
+            strikeList.Add((contract.Item1, contract.Item2));
         }
 
         // Expiries are sorted ascending and each expiry's strikes ascending; the binary searches
@@ -1960,7 +1960,7 @@ WHERE granularity = @granularity
 
             // Per-day expiry window. For example, MinDteDays 1 and MaxDteDays 5 accept expiries
             // from the trading day plus 1 to plus 5 days, both inclusive.
-            ValueTuple<DateOnly, DateOnly> perDayExpiryRange = GetExpiryRange(tradingDay, rule.ExpirySelection);
+            (DateOnly, DateOnly) perDayExpiryRange = GetExpiryRange(tradingDay, rule.ExpirySelection);
             DateOnly minExp = perDayExpiryRange.Item1;
             DateOnly maxExp = perDayExpiryRange.Item2;
 
@@ -1992,12 +1992,12 @@ WHERE granularity = @granularity
                 continue;
             }
 
-            if (!byExpiryStrikes.TryGetValue(expiryChosen.Value, out List<ValueTuple<long, decimal>>? strikes) || strikes.Count == 0)
+            if (!byExpiryStrikes.TryGetValue(expiryChosen.Value, out List<(long, decimal)>? strikes) || strikes.Count == 0)
             {
                 continue;
             }
 
-            ValueTuple<long, decimal>? chosen = TryPickNearestStrike(strikes, refPrice);
+            (long, decimal)? chosen = TryPickNearestStrike(strikes, refPrice);
             if (chosen != null)
             {
                 contractIdsByDay[tradingDay] = chosen.Value.Item1;
@@ -2035,8 +2035,8 @@ WHERE granularity = @granularity
     /// returns the lowest, and above the highest it returns the highest. Equal distance keeps the
     /// lower strike: strikes 4000 and 4005 with target 4002.5 give 4000.
     /// </summary>
-    private static ValueTuple<long, decimal>? TryPickNearestStrike(
-        IReadOnlyList<ValueTuple<long, decimal>> sortedByStrike,
+    private static (long, decimal)? TryPickNearestStrike(
+        IReadOnlyList<(long, decimal)> sortedByStrike,
         decimal targetStrike)
     {
         if (sortedByStrike.Count == 0)
@@ -2057,8 +2057,8 @@ WHERE granularity = @granularity
         }
 
         // compare idx-1 and idx by distance
-        ValueTuple<long, decimal> a = sortedByStrike[idx - 1];
-        ValueTuple<long, decimal> b = sortedByStrike[idx];
+        (long, decimal) a = sortedByStrike[idx - 1];
+        (long, decimal) b = sortedByStrike[idx];
 
         decimal distA = Math.Abs(a.Item2 - targetStrike);
         decimal distB = Math.Abs(b.Item2 - targetStrike);
@@ -2093,7 +2093,7 @@ WHERE granularity = @granularity
         return left;
     }
 
-    private static int LowerBoundByStrike(IReadOnlyList<ValueTuple<long, decimal>> sortedByStrike, decimal targetStrike)
+    private static int LowerBoundByStrike(IReadOnlyList<(long, decimal)> sortedByStrike, decimal targetStrike)
     {
         int left = 0;
         int right = sortedByStrike.Count;
@@ -2120,15 +2120,15 @@ WHERE granularity = @granularity
     /// MinDteDays through end plus MaxDteDays. Other selection types use the backtest dates
     /// themselves, which contain every same-day expiry GetExpiryRange can ask for.
     /// </summary>
-    private static ValueTuple<DateOnly, DateOnly> GetGlobalExpiryRange(BBT_DslBacktestContext context, BBT_DslOptionExpirySelection expirySelection)
+    private static (DateOnly, DateOnly) GetGlobalExpiryRange(BBT_DslBacktestContext context, BBT_DslOptionExpirySelection expirySelection)
     {
         return expirySelection switch
         {
-            BBT_DslOptionExpiryFixed fixedExpiry => new ValueTuple<DateOnly, DateOnly>(fixedExpiry.ExpiryDate, fixedExpiry.ExpiryDate),
-            BBT_DslOptionExpiryDteRange dteRange => new ValueTuple<DateOnly, DateOnly>(
+            BBT_DslOptionExpiryFixed fixedExpiry => (fixedExpiry.ExpiryDate, fixedExpiry.ExpiryDate),
+            BBT_DslOptionExpiryDteRange dteRange => (
                 context.BacktestStartDate.AddDays(dteRange.MinDteDays),
                 context.BacktestEndDate.AddDays(dteRange.MaxDteDays)),
-            _ => new ValueTuple<DateOnly, DateOnly>(context.BacktestStartDate, context.BacktestEndDate)
+            _ => (context.BacktestStartDate, context.BacktestEndDate)
         };
     }
 
@@ -2136,19 +2136,19 @@ WHERE granularity = @granularity
     /// For selection types other than fixed and DTE range, only expiries on the trading day itself
     /// qualify.
     /// </summary>
-    private static ValueTuple<DateOnly, DateOnly> GetExpiryRange(DateOnly quoteDate, BBT_DslOptionExpirySelection expirySelection)
+    private static (DateOnly, DateOnly) GetExpiryRange(DateOnly quoteDate, BBT_DslOptionExpirySelection expirySelection)
     {
         return expirySelection switch
         {
-            BBT_DslOptionExpiryFixed fixedExpiry => new ValueTuple<DateOnly, DateOnly>(fixedExpiry.ExpiryDate, fixedExpiry.ExpiryDate),
-            BBT_DslOptionExpiryDteRange dteRange => new ValueTuple<DateOnly, DateOnly>(
+            BBT_DslOptionExpiryFixed fixedExpiry => (fixedExpiry.ExpiryDate, fixedExpiry.ExpiryDate),
+            BBT_DslOptionExpiryDteRange dteRange => (
                 quoteDate.AddDays(dteRange.MinDteDays),
                 quoteDate.AddDays(dteRange.MaxDteDays)),
-            _ => new ValueTuple<DateOnly, DateOnly>(quoteDate, quoteDate)
+            _ => (quoteDate, quoteDate)
         };
     }
 
-    private static IReadOnlyList<ValueTuple<long, decimal, DateOnly>> LoadContractsForExpiryRange(
+    private static IReadOnlyList<(long, decimal, DateOnly)> LoadContractsForExpiryRange(
         string dataConnectionString,
         string symbol,
         char optionType,
@@ -2158,12 +2158,10 @@ WHERE granularity = @granularity
         // Inverted bounds are swapped so the BETWEEN still matches a range.
         if (maxExpiry < minExpiry)
         {
-            var tmp = maxExpiry;
-            maxExpiry = minExpiry;
-            minExpiry = tmp;
+            (minExpiry, maxExpiry) = (maxExpiry, minExpiry);
         }
 
-        List<ValueTuple<long, decimal, DateOnly>> rows = new List<ValueTuple<long, decimal, DateOnly>>();
+        List<(long, decimal, DateOnly)> rows = new List<(long, decimal, DateOnly)>();
 
         using (MySqlConnection connection = new MySqlConnection(dataConnectionString))
         {
@@ -2194,7 +2192,7 @@ WHERE symbol = @symbol
                         DateTime exp = reader.GetDateTime(2);
                         DateOnly expiryDate = new DateOnly(exp.Year, exp.Month, exp.Day);
 
-                        rows.Add(new ValueTuple<long, decimal, DateOnly>(id, strike, expiryDate));
+                        rows.Add((id, strike, expiryDate));
                     }
 
                     return rows;
@@ -2316,14 +2314,14 @@ ORDER BY index_date;";
             {
                 BBT_DslTimestampMode.DbMsOfDay => mapping.MillisecondsColumn
                     ?? throw new InvalidOperationException($"Mapping für '{dataSource}' benötigt MillisecondsColumn."),
-                BBT_DslTimestampMode.SessionOpen => ((int)session.SessionOpen.ToTimeSpan().TotalMilliseconds).ToString(),
-                BBT_DslTimestampMode.SessionClose => ((int)session.SessionClose.ToTimeSpan().TotalMilliseconds).ToString(),
+                BBT_DslTimestampMode.SessionOpen => sessionOpenMs.ToString(),
+                BBT_DslTimestampMode.SessionClose => sessionCloseMs.ToString(),
                 _ => "0"
             };
 
             string orderBy = mapping.TimestampMode == BBT_DslTimestampMode.DbMsOfDay
                 ? $"{mapping.DateColumn}, {mapping.MillisecondsColumn}"
-                : mapping.DateColumn ?? "";
+                : mapping.DateColumn;
 
             // Table and column names are spliced into the SQL text and must only come from
             // MapDataSource's fixed mappings; dates are bound as parameters.

@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json;
-using PelviTec;
 
 namespace PelviTec
 {
@@ -740,12 +739,12 @@ namespace PelviTec
             }
 
             // 2) DTE-Bereich
-            int minDte = 0, maxDte = 0;
+            int minDte = 0;
             // GetInt32 throws FormatException for a number that is not a whole Int32, such as 1.5.
             // Such input surfaces as that exception rather than as an ArgumentException.
             if (ruleElement.TryGetProperty("min_dte_days", out var jMin) && jMin.ValueKind == JsonValueKind.Number)
                 minDte = jMin.GetInt32();
-            maxDte = minDte;
+            int maxDte = minDte;
             if (ruleElement.TryGetProperty("max_dte_days", out var jMax) && jMax.ValueKind == JsonValueKind.Number)
                 maxDte = jMax.GetInt32();
 

@@ -42,11 +42,11 @@ namespace PelviTec
         public static bool _isLogging = false;//process queue
         private static bool _isInit;
         private static AutoResetEvent _logEvent = new AutoResetEvent(false);
-        private static Thread _loggerThread;
+        private static Thread? _loggerThread;
         private static DateTime? _lastLogNow = null;
         private static readonly object _lastLogLock = new object();
 
-        //set log type for specific log file and start loggin tread
+        //set log type for specific log file and start logging thread
         public static void InitFileLogger(string logFilePath, LOGTYPE logTypeMask) {
             // Only the first call takes effect, and later path or mask values are ignored. _isInit
             // is never reset, so a call after StopLogging does not start a new file or thread.
@@ -86,7 +86,7 @@ namespace PelviTec
                     _lastLogNow = now;
                 }
                 var nowS = now.ToString("yyyyMMddHHmmssfff");
-                _logQueue.Enqueue(logType.ToString() + " " + nowS + " +" + Math.Round(timeFromLastLog) + "ms :" + message + ""); // Add to queue
+                _logQueue.Enqueue(logType.ToString() + " " + nowS + " +" + Math.Round(timeFromLastLog) + "ms :" + message); // Add to queue
                 
                 // Wakes the writer so it does not wait out its one-second timeout.
                 _logEvent.Set();
@@ -138,7 +138,7 @@ namespace PelviTec
             }
         }
 
-        // this is started as seperate thread
+        // this is started as separate thread
         private static void ProcessLogQueue(string logFilePath) {
             try {
                 var normalizedPath = Path.GetFullPath(logFilePath);
@@ -177,9 +177,9 @@ namespace PelviTec
                 // Any failure to create, open or write the file ends this thread. The exception
                 // goes to a fixed file in the temp folder.
                 try {
-                    var fallbackPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "BBT_FileLogger_FATAL.log");
+                    var fallbackPath = Path.Combine(Path.GetTempPath(), "BBT_FileLogger_FATAL.log");
                     var payload = $"LOGGER_FATAL {DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} :: {ex}{Environment.NewLine}";
-                    System.IO.File.AppendAllText(fallbackPath, payload, System.Text.Encoding.UTF8);
+                    File.AppendAllText(fallbackPath, payload, System.Text.Encoding.UTF8);
                 } catch {
                     // Completely swallow any fallback failure to prevent process crash.
                 }
@@ -191,8 +191,7 @@ namespace PelviTec
             // Without this the writer would only notice the stop after up to one second.
             _logEvent.Set(); // Wake up the logging thread
             // Waits at most two seconds, and entries not yet written by then may be lost.
-            if(_loggerThread != null)
-                _loggerThread?.Join(2000);
+            _loggerThread?.Join(2000);
         }
 
         public static LoggerScope CreateScope(string logFilePath, LOGTYPE logTypeMask) {

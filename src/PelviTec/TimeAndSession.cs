@@ -1,5 +1,3 @@
-#nullable enable
-
 namespace PelviTec {
     /// <summary>
     /// Time elapsed in the current session; carries no data, so all instances compare equal.
@@ -7,7 +5,7 @@ namespace PelviTec {
     public sealed record BBT_DslSessionMsExpression: BBT_DslExpression  {}
 
     /// <summary>
-    /// Time of day as millis since mindnight.
+    /// Time of day as milliseconds since midnight.
     /// </summary>
     public sealed record BBT_DslMsOfDayExpression: BBT_DslExpression  {}
 }
