@@ -1,12 +1,10 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using MySql.Data.MySqlClient;
 using DalvaRia.Specs;
 using DalvaRia.Specs.Validation;
 using DalvaRia.Tools;
@@ -64,8 +62,7 @@ public sealed class FendeVoApplyService
         var autoRepairNotes = new List<string>();
         try
         {
-            var specJson0 = spec.RootRaw.GetRawText();
-            var specJson = specJson0;
+            var specJson = spec.RootRaw.GetRawText();
             FendeVoV1? parsed;
 
             // Each canonicalizer follows the same rule. A rewrite is used only if it parses again
@@ -87,11 +84,10 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            // Re-read the raw JSON after every canonicalizer so the next one sees
-                            // the latest accepted rewrite. If the rewrite was rejected, `spec` is
-                            // unchanged and this re-reads the same text.
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            // Re-read the raw JSON after every canonicalizer so the next one sees the latest
+            // accepted rewrite. If the rewrite was rejected, `spec` is unchanged and this re-reads
+            // the same text.
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeStrategyFromToDatesToBacktestDates(
                     specJson,
@@ -109,8 +105,7 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeCoerceNumericStringFields(
                     specJson,
@@ -128,8 +123,7 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeRemoveZeroQuantityLegsAndPruneEmptyLegGroups(
                     specJson,
@@ -147,8 +141,7 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeEveryMinuteSchedule_FillDateRangeFromStrategy(
                     specJson,
@@ -166,18 +159,17 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeRedundantGateIndicators(
                     specJson,
-                    out var rewritten20260423RedundantGateCanonical,
-                    out var warnings20260423RedundantGateCanonical))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260423RedundantGateCanonical, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260423RedundantGateCanonical)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -185,18 +177,17 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeWeekdaysArrayToWeekdayBitmask(
                     specJson,
-                    out var rewritten20260423WeekdaysBitmaskCanonical,
-                    out var warnings20260423WeekdaysBitmaskCanonical))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260423WeekdaysBitmaskCanonical, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260423WeekdaysBitmaskCanonical)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -204,20 +195,18 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
-            var userMessage0 = context?.UserMessage;
             if (FendeVoCanonicalizer.TryCanonicalizeLegGroupDteFromUserMessage(
                     specJson,
-                    userMessage0,
-                    out var rewritten20260423LegGroupDteFromUserMessageCanonical,
-                    out var warnings20260423LegGroupDteFromUserMessageCanonical))
+                    context?.UserMessage,
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260423LegGroupDteFromUserMessageCanonical, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260423LegGroupDteFromUserMessageCanonical)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -225,20 +214,18 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
-            var userMessage0c = context?.UserMessage;
             if (FendeVoCanonicalizer.TryCanonicalizeStopLossTakeProfitFromUserMessage(
                     specJson,
-                    userMessage0c,
-                    out var rewritten20260423SlTpFromUserMessageCanonical,
-                    out var warnings20260423SlTpFromUserMessageCanonical))
+                    context?.UserMessage,
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260423SlTpFromUserMessageCanonical, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260423SlTpFromUserMessageCanonical)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -246,18 +233,17 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeScheduleOnlyPulse01_RemoveRedundantCondition(
                     specJson,
-                    out var rewritten20260424SchedulePulse01CanonicalizerCore,
-                    out var warnings20260424SchedulePulse01CanonicalizerCore))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260424SchedulePulse01CanonicalizerCore, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260424SchedulePulse01CanonicalizerCore)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -265,18 +251,17 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeConditionTriggers_DefaultFireTypeMust(
                     specJson,
-                    out var rewritten20260424ConditionTriggerMustCanonicalizerCore,
-                    out var warnings20260424ConditionTriggerMustCanonicalizerCore))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260424ConditionTriggerMustCanonicalizerCore, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260424ConditionTriggerMustCanonicalizerCore)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -284,18 +269,17 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeEveryMinuteScheduleNamedLikeTimeToWeekdayPoint(
                     specJson,
-                    out var rewritten20260424EveryMinuteScheduleNamedLikeTimeToWeekdayPointCanonical,
-                    out var warnings20260424EveryMinuteScheduleNamedLikeTimeToWeekdayPointCanonical))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260424EveryMinuteScheduleNamedLikeTimeToWeekdayPointCanonical, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260424EveryMinuteScheduleNamedLikeTimeToWeekdayPointCanonical)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -303,18 +287,17 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeIndicators_DefaultNameFromKey(
                     specJson,
-                    out var rewritten20260424IndicatorDefaultNameCanonical,
-                    out var warnings20260424IndicatorDefaultNameCanonical))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260424IndicatorDefaultNameCanonical, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260424IndicatorDefaultNameCanonical)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -322,18 +305,17 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizePulseIndicators_AddEmaDebugOutputs(
                     specJson,
-                    out var rewritten20260425EmaDebugCanonicalizer,
-                    out var warnings20260425EmaDebugCanonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260425EmaDebugCanonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260425EmaDebugCanonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -341,18 +323,17 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizePulseIndicators_AddRollingMeanDebugOutputs(
                     specJson,
-                    out var rewritten20260425RollingMeanDebugCanonicalizer,
-                    out var warnings20260425RollingMeanDebugCanonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260425RollingMeanDebugCanonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260425RollingMeanDebugCanonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -360,19 +341,18 @@ public sealed class FendeVoApplyService
                 }
             }
             
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             // Migrate an exit-side indicator to the leg group's dsl_exit_json.
             if (FendeVoCanonicalizer.TryCanonicalizeExitIndicatorToLegGroupDslExitJson(
                     specJson,
-                    out var rewritten20260425ExitDslCanonicalizer,
-                    out var warnings20260425ExitDslCanonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260425ExitDslCanonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260425ExitDslCanonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -380,19 +360,18 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             // Remove data indicators that no trigger references.
             if (FendeVoCanonicalizer.TryCanonicalizeRemoveUntriggeredDataIndicators(
                     specJson,
-                    out var rewritten20260426RemoveUntriggeredCanonicalizer,
-                    out var warnings20260426RemoveUntriggeredCanonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260426RemoveUntriggeredCanonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260426RemoveUntriggeredCanonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -400,19 +379,18 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                            specJson0 = spec.RootRaw.GetRawText();
-                            specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             // Remove a redundant time_host from IntradayBucketStat indicators.
             if (FendeVoCanonicalizer.TryCanonicalizeIntradayBucketStat_RemoveRedundantTimeHost(
                     specJson,
-                    out var rewritten20260425B1Canonicalizer,
-                    out var warnings20260425B1Canonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260425B1Canonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260425B1Canonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -420,8 +398,7 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                specJson0 = spec.RootRaw.GetRawText();
-                specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             // Consolidate weekday IntradayBucketStat indicators into one indicator with debug outputs
             // when the user message asks for a single indicator with debug series.
@@ -429,13 +406,13 @@ public sealed class FendeVoApplyService
             {
                 if (FendeVoCanonicalizer.TryCanonicalizeIntradayBucketStat_ConsolidateWeekdayIndicatorsToDebugOutputs(
                         specJson,
-                        out var rewritten20260424B32Canonicalizer,
-                        out var warnings20260424B32Canonicalizer))
+                        out rewritten,
+                        out rewriteWarnings))
                 {
-                    if (_parser.TryParseV1(rewritten20260424B32Canonicalizer, out parsed, out _, out _, out _))
+                    if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                     {
                         spec = parsed;
-                        foreach (var w in warnings20260424B32Canonicalizer)
+                        foreach (var w in rewriteWarnings)
                         {
                             applyCanonicalizerWarnings.Add(w);
                             _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -444,19 +421,18 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                specJson0 = spec.RootRaw.GetRawText();
-                specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             // Remove a redundant clock host from IntradayBucketStat DSL.
             if (FendeVoCanonicalizer.TryCanonicalizeIntradayBucketStat_RemoveRedundantClockHostDsl(
                     specJson,
-                    out var rewritten20260425B1RefCanonicalizer,
-                    out var warnings20260425B1RefCanonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260425B1RefCanonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260425B1RefCanonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -464,19 +440,18 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                specJson0 = spec.RootRaw.GetRawText();
-                specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             // The main output of an indicator with debug outputs should not be bound to a single weekday.
             if (FendeVoCanonicalizer.TryCanonicalizeIntradayBucketStat_DebugOutputs_MainShouldNotBeSingleWeekday(
                     specJson,
-                    out var rewritten20260425B2Canonicalizer,
-                    out var warnings20260425B2Canonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260425B2Canonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260425B2Canonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -484,19 +459,18 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                specJson0 = spec.RootRaw.GetRawText();
-                specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             // Remove redundant schedule host inputs.
             if (FendeVoCanonicalizer.TryCanonicalizeRedundantScheduleHosts(
                     specJson,
-                    out var rewritten20260425ScheduleHostCanonicalizer,
-                    out var warnings20260425ScheduleHostCanonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260425ScheduleHostCanonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260425ScheduleHostCanonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -504,19 +478,18 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                specJson0 = spec.RootRaw.GetRawText();
-                specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             // Rewrite exit-time triggers into the leg group's early exit.
             if (FendeVoCanonicalizer.TryCanonicalizeExitTimeTriggersToLegGroupEarlyExit(
                     specJson,
-                    out var rewritten20260425ExitTimeCanonicalizer,
-                    out var warnings20260425ExitTimeCanonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260425ExitTimeCanonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260425ExitTimeCanonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -524,18 +497,17 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                specJson0 = spec.RootRaw.GetRawText();
-                specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeAlwaysWhenIndicatorTrue_UseMinuteGrid(
                     specJson,
-                    out var rewritten20260430AlwaysWhenIndicatorCanonicalizer,
-                    out var warnings20260430AlwaysWhenIndicatorCanonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewritten20260430AlwaysWhenIndicatorCanonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warnings20260430AlwaysWhenIndicatorCanonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -543,18 +515,17 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                specJson0 = spec.RootRaw.GetRawText();
-                specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeDefaultStopLossUseHigh(
                     specJson,
-                    out var rewrittenDefaultStopLossUseHighCanonicalizer,
-                    out var warningsDefaultStopLossUseHighCanonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewrittenDefaultStopLossUseHighCanonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warningsDefaultStopLossUseHighCanonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -562,18 +533,17 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                specJson0 = spec.RootRaw.GetRawText();
-                specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeSingleEntryIndicator_RemoveRedundantMinuteHost(
                     specJson,
-                    out var rewrittenSingleEntryMinuteHostCanonicalizer,
-                    out var warningsSingleEntryMinuteHostCanonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewrittenSingleEntryMinuteHostCanonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warningsSingleEntryMinuteHostCanonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
@@ -581,18 +551,17 @@ public sealed class FendeVoApplyService
                 }
             }
 
-                specJson0 = spec.RootRaw.GetRawText();
-                specJson = specJson0;
+            specJson = spec.RootRaw.GetRawText();
 
             if (FendeVoCanonicalizer.TryCanonicalizeFixExitCrossDown(
                     specJson,
-                    out var rewrittenFixExitCrossDownCanonicalizer,
-                    out var warningsFixExitCrossDownCanonicalizer))
+                    out rewritten,
+                    out rewriteWarnings))
             {
-                if (_parser.TryParseV1(rewrittenFixExitCrossDownCanonicalizer, out parsed, out _, out _, out _))
+                if (_parser.TryParseV1(rewritten, out parsed, out _, out _, out _))
                 {
                     spec = parsed;
-                    foreach (var w in warningsFixExitCrossDownCanonicalizer)
+                    foreach (var w in rewriteWarnings)
                     {
                         applyCanonicalizerWarnings.Add(w);
                         _logger.LogInformation("Spec canonicalized: {Warning}", w);
