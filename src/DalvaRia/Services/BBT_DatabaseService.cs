@@ -1482,7 +1482,7 @@ public class BBT_DatabaseService : IDisposable
             dupCmd.Parameters.AddWithValue("@strategyId", strategyId);
             // A user id of zero or below is treated as no user. The SQL then matches only queued
             // or running jobs whose user_id is also NULL.
-            dupCmd.Parameters.AddWithValue("@userId", (userId.HasValue && userId.Value > 0) ? userId.Value : (object)DBNull.Value);
+            dupCmd.Parameters.AddWithValue("@userId", (userId.HasValue && userId.Value > 0) ? userId.Value : DBNull.Value);
 
             await using var dupReader = await dupCmd.ExecuteReaderAsync();
             if (await dupReader.ReadAsync())
@@ -1542,7 +1542,7 @@ public class BBT_DatabaseService : IDisposable
             VALUES (@userId, @strategyId, @argsJson, @priority)", authConn);
         // The same user id rule as the duplicate check: values of zero or below are stored as
         // NULL.
-        insertCmd.Parameters.AddWithValue("@userId", (userId.HasValue && userId.Value > 0) ? userId.Value : (object)DBNull.Value);
+        insertCmd.Parameters.AddWithValue("@userId", (userId.HasValue && userId.Value > 0) ? userId.Value : DBNull.Value);
         insertCmd.Parameters.AddWithValue("@strategyId", strategyId);
         insertCmd.Parameters.AddWithValue("@argsJson", argsJson);
         insertCmd.Parameters.AddWithValue("@priority", priority);
@@ -1652,7 +1652,7 @@ public class BBT_DatabaseService : IDisposable
             VALUES (@name, @description)", conn);
         cmd.Parameters.AddWithValue("@name", name);
         // A null or whitespace-only description is stored as NULL, and otherwise stored trimmed.
-        cmd.Parameters.AddWithValue("@description", !string.IsNullOrWhiteSpace(description) ? description.Trim() : (object)DBNull.Value);
+        cmd.Parameters.AddWithValue("@description", !string.IsNullOrWhiteSpace(description) ? description.Trim() : DBNull.Value);
 
         await cmd.ExecuteNonQueryAsync();
         BBT_FileLogger.Log($"[SQL_EXECUTE] CreatePortfolioAsync", BBT_FileLogger.LOGTYPE.SQL_EXECUTE);

@@ -2,7 +2,6 @@ namespace DalvaRia.Specs;
 
 using System;
 using System.Collections.Generic;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 // [AX-AUDIT-IGNORE] BACKEND-CSHARP: Local SYSAFEN backtest-studio canonicalization utilities (not Mtm.Api).

@@ -1,10 +1,5 @@
-using PelviTec;
 using System;
-using System.Data.Common;
-using System.Runtime;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 
 namespace DalvaRia.Specs;
 
@@ -12,11 +7,11 @@ public static partial class FendeVoCanonicalizer
 {
     // Repairs a binary "and" expression whose two sides form a mirrored comparison pair:
     // the matching side becomes "gt", its mirror "lte".
-    internal static bool TryNormalizeMirroredComparisonOps(System.Text.Json.Nodes.JsonObject wrapperDslSpec)
+    internal static bool TryNormalizeMirroredComparisonOps(JsonObject wrapperDslSpec)
     {
         // Only an object under "expression" is inspected; a missing or non-object expression
         // leaves the spec untouched and reports no change.
-        System.Text.Json.Nodes.JsonObject? expression = wrapperDslSpec["expression"] as System.Text.Json.Nodes.JsonObject;
+        JsonObject? expression = wrapperDslSpec["expression"] as JsonObject;
         if (expression == null) return false;
 
         // Kind and op are compared case-insensitively, so "Binary"/"AND" also qualify. A
@@ -30,8 +25,8 @@ public static partial class FendeVoCanonicalizer
         JsonNode? left = expression["left"];
         JsonNode? right = expression["right"];
 
-        var leftObj = left as System.Text.Json.Nodes.JsonObject;
-        var rightObj = right as System.Text.Json.Nodes.JsonObject;
+        var leftObj = left as JsonObject;
+        var rightObj = right as JsonObject;
         // Both operands must be objects; a bare value on either side means there is no comparison
         // pair to repair.
         if (leftObj == null || rightObj == null) return false;
@@ -70,18 +65,18 @@ public static partial class FendeVoCanonicalizer
     // Walks the entries of root[collectionKey], parses string-encoded "dsl_exit_json" values in place
     // and repairs mirrored comparison pairs in their DSL spec (either nested "dslSpec" or the bare spec).
     private static void RepairDslExitExpressions(
-        System.Text.Json.Nodes.JsonObject root,
+        JsonObject root,
         string collectionKey,
         ref int fixedCount,
         ref bool changed)
     {
-        System.Text.Json.Nodes.JsonArray? items = root[collectionKey] as System.Text.Json.Nodes.JsonArray;
+        JsonArray? items = root[collectionKey] as JsonArray;
         if (items == null)
             return;
 
         foreach (JsonNode? item in items)
         {
-            System.Text.Json.Nodes.JsonObject? entry = item as System.Text.Json.Nodes.JsonObject;
+            JsonObject? entry = item as JsonObject;
             if (entry == null) continue;
 
             JsonNode? dslExit = entry["dsl_exit_json"];
@@ -89,11 +84,11 @@ public static partial class FendeVoCanonicalizer
 
             // A string value is treated as embedded JSON, parsed once and written back as a node.
             // The entry therefore changes shape even when no comparison is repaired.
-            if (dslExit is System.Text.Json.Nodes.JsonValue textValue && textValue.TryGetValue<string>(out var text))
+            if (dslExit is JsonValue textValue && textValue.TryGetValue<string>(out var text))
             {
                 try
                 {
-                    dslExit = System.Text.Json.Nodes.JsonNode.Parse(text);
+                    dslExit = JsonNode.Parse(text);
                     entry["dsl_exit_json"] = dslExit;
                 }
                 catch
@@ -104,13 +99,13 @@ public static partial class FendeVoCanonicalizer
                 }
             }
 
-            System.Text.Json.Nodes.JsonObject? dslExitObj = dslExit as System.Text.Json.Nodes.JsonObject;
+            JsonObject? dslExitObj = dslExit as JsonObject;
             if (dslExitObj == null) continue;
 
-            System.Text.Json.Nodes.JsonObject? spec = null;
+            JsonObject? spec = null;
             // A nested "dslSpec" object takes precedence. Otherwise the entry itself counts as a
             // spec only if it has "engineVersion" or "expression".
-            if (dslExitObj["dslSpec"] is System.Text.Json.Nodes.JsonObject nestedSpec)
+            if (dslExitObj["dslSpec"] is JsonObject nestedSpec)
                 spec = nestedSpec;
             else if (dslExitObj.ContainsKey("engineVersion") || dslExitObj.ContainsKey("expression"))
                 spec = dslExitObj;

@@ -128,7 +128,7 @@ namespace DalvaRia.Specs
                         var spec = BBT_DslSpec.ParseFromConfigJson(cfgNorm);
 
                         if (spec.Expression is BBT_DslConstantExpression ce && ce.Value == 1m) always1 = true;
-                        if (spec.Expression is BBT_DslConstantBoolExpression cb && cb.Value == true) always1 = true;
+                        if (spec.Expression is BBT_DslConstantBoolExpression cb && cb.Value) always1 = true;
                     }
                 }
                 catch

@@ -584,7 +584,7 @@ public static partial class FendeVoCanonicalizer
 
                 // Only an explicit JSON false disables this step. A missing or non-bool value
                 // keeps it enabled.
-                if (ep["allow_schedule_host_canonicalization"] is System.Text.Json.Nodes.JsonValue jvAllow)
+                if (ep["allow_schedule_host_canonicalization"] is JsonValue jvAllow)
                 {
                     var aSchHost = true;
                     try { aSchHost = jvAllow.GetValue<bool>(); } catch { aSchHost = true; }

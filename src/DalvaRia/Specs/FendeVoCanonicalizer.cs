@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Diagnostics;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -995,7 +992,7 @@ namespace DalvaRia.Specs
 
             if (root["delete_triggers"] is JsonArray deleteTriggers)
             {
-                var updatedDeleteTriggers = deleteTriggers as JsonArray ?? new JsonArray();
+                var updatedDeleteTriggers = deleteTriggers;
                 foreach (var triggerKey in matchingExitTriggerKeys)
                 {
                     updatedDeleteTriggers = RemoveStringFromArray(updatedDeleteTriggers, triggerKey);

@@ -1,14 +1,9 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Runtime;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 
 namespace DalvaRia.Specs;
 
@@ -65,7 +60,7 @@ public static class FendeVoJsonReader
             return null;
         // Numbers with a fraction or outside Int32 range, such as 1.5 or 3000000000, yield null
         // rather than an error. Numeric strings are not accepted here.
-        return v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : (int?)null;
+        return v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : null;
     }
 
     /// Millisekunden seit Mitternacht (0..86399999).
@@ -84,10 +79,9 @@ public static class FendeVoJsonReader
         if (obj.ValueKind != JsonValueKind.Object)
             return true;
 
-        int? ms = null;
         // The ms field is read leniently (number or numeric string) before the time string, so a
         // malformed ms value is reported first.
-        if (!TryReadIntFlexible(obj, msFieldName, out ms, out var msErr))
+        if (!TryReadIntFlexible(obj, msFieldName, out var ms, out var msErr))
         {
             error = msErr;
             return false;
@@ -181,7 +175,7 @@ public static class FendeVoJsonReader
             return null;
         if (!obj.TryGetProperty(name, out var v))
             return null;
-        return v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : (long?)null;
+        return v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : null;
     }
 
     public static decimal? ReadDecimal(JsonElement obj, string name)
@@ -190,7 +184,7 @@ public static class FendeVoJsonReader
             return null;
         if (!obj.TryGetProperty(name, out var v))
             return null;
-        return v.ValueKind == JsonValueKind.Number && v.TryGetDecimal(out var n) ? n : (decimal?)null;
+        return v.ValueKind == JsonValueKind.Number && v.TryGetDecimal(out var n) ? n : null;
     }
 
     public static bool? ReadBool(JsonElement obj, string name)
@@ -199,7 +193,7 @@ public static class FendeVoJsonReader
             return null;
         if (!obj.TryGetProperty(name, out var v))
             return null;
-        return v.ValueKind == JsonValueKind.True ? true : v.ValueKind == JsonValueKind.False ? false : (bool?)null;
+        return v.ValueKind == JsonValueKind.True ? true : v.ValueKind == JsonValueKind.False ? false : null;
     }
 
     /// Liefert die Elemente eines Array-Property; fehlt das Property oder ist es kein Array, eine leere Folge.
@@ -343,16 +337,16 @@ public static class FendeVoEnvelopeMerger
         if (string.IsNullOrWhiteSpace(specJson))
             return specJson;
 
-        System.Text.Json.Nodes.JsonNode? specNode;
+        JsonNode? specNode;
         try
         {
-            specNode = System.Text.Json.Nodes.JsonNode.Parse(specJson!);
+            specNode = JsonNode.Parse(specJson!);
         }
         catch
         {
             return specJson;
         }
-        System.Text.Json.Nodes.JsonObject? specRoot = specNode as System.Text.Json.Nodes.JsonObject;
+        JsonObject? specRoot = specNode as JsonObject;
         if (specRoot == null)
             return specJson;
 

@@ -700,7 +700,7 @@ public sealed class FendeVoPreflightValidator
                 // Enterprise policy: detect constant-true DSL entry indicators.
                 if (dslSpec.OutputType == BBT_DslOutputType.Bool &&
                     dslSpec.Expression is BBT_DslConstantBoolExpression cBool &&
-                    cBool.Value == true)
+                    cBool.Value)
                 {
                     dslConstTrueKeys.Add(key);
                 }
