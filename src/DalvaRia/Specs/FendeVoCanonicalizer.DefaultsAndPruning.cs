@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 // [AX-AUDIT-IGNORE] BACKEND-CSHARP: Local SYSAFEN backtest-studio canonicalization utilities (not Mtm.Api).
 
 /// <summary>
-/// AX self-heal (v2): Canonicalization rules.
+/// AX self-heal: Canonicalization rules.
 /// 
 /// Goal: reduce brittleness from LLM-emitted specs while keeping schema+semantic validation strict.
 /// Each helper is deterministic, documented, and emits warnings that the MCP tool surfaces back to AX.

@@ -33,7 +33,7 @@ public static partial class FendeVoCanonicalizer
 
         // The pair is tried with the left side as the matching comparison first, so when both
         // orders match, the left side gets "gt".
-        if (GetPriceTspPosMatchingPeakFactorClone(leftObj, out var tspLeft) && MatchesTspPosMirrorClone(rightObj, tspLeft))
+        if (TryGetCurrentPositionClone(leftObj, out var currentLeft) && MatchesCurrentPositionClone(rightObj, currentLeft))
         {
             leftObj["op"] = "gt";
             rightObj["op"] = "lte";
@@ -47,7 +47,7 @@ public static partial class FendeVoCanonicalizer
 
         // This is the same check with the sides swapped: the right side matches and the left is
         // its mirror. The ops are written so the matching side still ends as "gt".
-        if (GetPriceTspPosMatchingPeakFactorClone(rightObj, out var tspRight) && MatchesTspPosMirrorClone(leftObj, tspRight))
+        if (TryGetCurrentPositionClone(rightObj, out var currentRight) && MatchesCurrentPositionClone(leftObj, currentRight))
         {
             rightObj["op"] = "gt";
             leftObj["op"] = "lte";

@@ -9,7 +9,7 @@ using PelviTec;
 namespace DalvaRia.Specs
 {
     /// <summary>
-    /// Phase-2 canonicalizer rewrites that target invariant simulation runtime.
+    /// Canonicalizer rewrites that target invariant simulation runtime.
     ///
     /// Canonicalizers are responsible for:
     /// - rewriting known non-canonical spec payloads into canonical IR/UCR form, or

@@ -169,8 +169,8 @@ public static partial class FendeVoCanonicalizer
             if (!string.Equals((type ?? string.Empty).Trim(), "weekday", StringComparison.OrdinalIgnoreCase))
                 continue;
 
-            var weekdsaysNode = o["weekdays"];
-            if (weekdsaysNode is not JsonArray weekdaysArr)
+            var weekdaysNode = o["weekdays"];
+            if (weekdaysNode is not JsonArray weekdaysArr)
                 continue;
 
             int? existingMask = null;
@@ -298,11 +298,11 @@ public static partial class FendeVoCanonicalizer
                 // If exit-time triggers are explicitly allowed, never rewrite.
                 if (ep["allow_exit_time_triggers"] is JsonValue jvAllow)
                 {
-                    var aTrigExit = true;
+                    var allowExitTimeTriggers = true;
                     // A value that is not a bool counts as allowing exit-time triggers, which
                     // blocks the rewrite.
-                    try { aTrigExit = jvAllow.GetValue<bool>(); } catch { aTrigExit = true; }
-                    if (aTrigExit)
+                    try { allowExitTimeTriggers = jvAllow.GetValue<bool>(); } catch { allowExitTimeTriggers = true; }
+                    if (allowExitTimeTriggers)
                         return false;
                 }
             }
@@ -586,9 +586,9 @@ public static partial class FendeVoCanonicalizer
                 // keeps it enabled.
                 if (ep["allow_schedule_host_canonicalization"] is JsonValue jvAllow)
                 {
-                    var aSchHost = true;
-                    try { aSchHost = jvAllow.GetValue<bool>(); } catch { aSchHost = true; }
-                    if (!aSchHost)
+                    var allowScheduleHost = true;
+                    try { allowScheduleHost = jvAllow.GetValue<bool>(); } catch { allowScheduleHost = true; }
+                    if (!allowScheduleHost)
                     {
                         canonicalizationWarnings.Add("Canonicalizer: Skipped schedule-host canonicalization due to enterprise_policy.allow_schedule_host_canonicalization=false.");
                         return false;

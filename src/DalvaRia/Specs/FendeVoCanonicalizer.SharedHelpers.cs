@@ -494,7 +494,7 @@ public static partial class FendeVoCanonicalizer
     /// same comparison at the current position (shifts removed). Only with the shift on the left
     /// does "previous gt, current lte" read as a cross-down.
     /// </summary>
-    private static bool GetPriceTspPosMatchingPeakFactorClone(JsonObject comparison, out JsonObject currentPositionClone)
+    private static bool TryGetCurrentPositionClone(JsonObject comparison, out JsonObject currentPositionClone)
     {
         currentPositionClone = null!;
         if (!IsComparisonNode(comparison)) return false;
@@ -507,7 +507,7 @@ public static partial class FendeVoCanonicalizer
         return true;
     }
 
-    private static bool MatchesTspPosMirrorClone(JsonObject comparison, JsonObject currentPositionClone)
+    private static bool MatchesCurrentPositionClone(JsonObject comparison, JsonObject currentPositionClone)
     {
         return IsComparisonNode(comparison)
                && JsonNode.DeepEquals(comparison["left"], currentPositionClone["left"])

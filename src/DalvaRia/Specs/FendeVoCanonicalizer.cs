@@ -729,7 +729,7 @@ namespace DalvaRia.Specs
         /// - Providers (especially Gemini) may emit the legacy-safe shape even after prompt updates.
         ///
         /// Repair rules (very conservative):
-        /// - Exactly 1 leg_group (MVP protection; multi-leg repairs are ambiguous)
+        /// - Exactly 1 leg_group (multi-leg repairs are ambiguous)
         /// - leg_group.dsl_exit_json == null
         /// - The first DSL indicator with dsl_json that is a "pulse_indicator" candidate (key/name) is used
         /// - At least one trigger with:
@@ -786,7 +786,7 @@ namespace DalvaRia.Specs
             }
 
             // -----------------------------
-            // Hard gates (MVP)
+            // Hard gates
             // -----------------------------
             if (root["leg_groups"] is not JsonArray legGroups || legGroups.Count != 1)
             {
@@ -836,7 +836,7 @@ namespace DalvaRia.Specs
                 var name = (indObj["name"]?.GetValue<string?>() ?? "").Trim();
 
                 // Intentionally simple matching to avoid brittle normalization in the repair path.
-                // The MVP prompt already teaches canonical keys like pulse_indicator / pulse_indicator_date.
+                // The prompt already teaches canonical keys like pulse_indicator / pulse_indicator_date.
                 if (IsPulseIndicatorName(key) || IsPulseIndicatorName(name))
                 {
                     candidateIndicatorObj = indObj;
