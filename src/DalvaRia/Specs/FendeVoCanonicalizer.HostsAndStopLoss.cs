@@ -590,18 +590,18 @@ namespace DalvaRia.Specs
                 removedAny = true;
 
                 // Clear expect.series='pulse_01' (and an emptied expect object) on the indicator.
-                var exp2 = ind["expect"] as JsonObject;
-                if (exp2 != null)
+                var expect = ind["expect"] as JsonObject;
+                if (expect != null)
                 {
                     bool clearedSeries = false;
                     try
                     {
-                        var sv = exp2["series"] as JsonValue;
+                        var sv = expect["series"] as JsonValue;
                         string raw;
                         if (sv != null && sv.TryGetValue<string>(out raw) &&
                             string.Equals((raw ?? "").Trim(), "pulse_01", StringComparison.OrdinalIgnoreCase))
                         {
-                            exp2.Remove("series");
+                            expect.Remove("series");
                             clearedSeries = true;
                         }
                     }
@@ -612,7 +612,7 @@ namespace DalvaRia.Specs
 
                     if (clearedSeries)
                     {
-                        try { if (exp2.Count == 0) ind.Remove("expect"); } catch { }
+                        try { if (expect.Count == 0) ind.Remove("expect"); } catch { }
                         clearedSeriesCount++;
                         removedAny = true;
                     }
