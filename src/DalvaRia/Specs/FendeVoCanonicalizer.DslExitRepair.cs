@@ -22,11 +22,8 @@ public static partial class FendeVoCanonicalizer
         if (!string.Equals(expression["op"]?.GetValue<string>(), "and", StringComparison.OrdinalIgnoreCase))
             return false;
 
-        JsonNode? left = expression["left"];
-        JsonNode? right = expression["right"];
-
-        var leftObj = left as JsonObject;
-        var rightObj = right as JsonObject;
+        var leftObj = expression["left"] as JsonObject;
+        var rightObj = expression["right"] as JsonObject;
         // Both operands must be objects; a bare value on either side means there is no comparison
         // pair to repair.
         if (leftObj == null || rightObj == null) return false;
