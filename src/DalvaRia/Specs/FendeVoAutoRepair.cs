@@ -38,9 +38,7 @@ public static class FendeVoAutoRepair
         // allowed key null, so repair runs without the policy.
         try
         {
-            var rootGuard = spec.RootRaw;
-
-            var policyEl = FendeVoJsonReader.ReadObject(rootGuard, "enterprise_policy");
+            var policyEl = FendeVoJsonReader.ReadObject(spec.RootRaw, "enterprise_policy");
             if (policyEl != null)
             {
                 disableAutorepair = FendeVoJsonReader.ReadBool(policyEl.Value, "disable_autorepair") == true;
@@ -49,7 +47,7 @@ public static class FendeVoAutoRepair
 
             if (singleEntryIndicator)
             {
-                foreach (var indEl in FendeVoJsonReader.EnumerateArray(rootGuard, "indicators"))
+                foreach (var indEl in FendeVoJsonReader.EnumerateArray(spec.RootRaw, "indicators"))
                 {
                     var key = FendeVoJsonReader.ReadString(indEl, "key");
                     if (string.IsNullOrWhiteSpace(key))
